@@ -1,5 +1,4 @@
 using Bentley.MstnPlatformNET;
-using Bentley.MstnPlatformNET.WPF;
 using System.Windows.Interop;
 
 namespace WelleZo

@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Bentley.MicroStation.WPF.Core;
-using Bentley.Windowing;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -13,7 +11,6 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Data;
 using System.Reflection;
-using Bentley.MicroStation.Dialogs;
 using ODOTPWWrappers;
 
 namespace WelleZo

@@ -1,12 +1,7 @@
-using Bentley.DgnDoNet.Drawings;
 using Bentley.DgnPlatformNET;
 using Bentley.DgnPlatformNET.DgnEC;
 using Bentley.DgnPlatformNET.Elements;
 using Bentley.GeometryNET;
-using Bentley.MicroStation.WPF;
-using Bentley.Interop.MicroStationDGN;
-using Bentley.MicroStation;
-using Bentley.MicroStation.Windowing;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.Contracts;
@@ -25,17 +20,13 @@ using Newtonsoft.Json.Linq;
 using RestSharp;
 using System.CodeDom;
 using Bentley.ECObjects.Instance;
-using Bentley.DgnPlatformNET.Extensions;
 using System.Windows.Controls;
 using ODOTPWWrappers;
 using Bentley.ECObjects.Schema;
-using Bentley.ECObjects.Classes;
 using System.Runtime.Remoting.Contexts;
 using System.Windows.Input;
-using Bentley.ECSystem.Configuration;
 using System.Text;
 using excelConnector;
-using Excel;
 
 namespace WelleZo
 {

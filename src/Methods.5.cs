@@ -4,12 +4,13 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Bentley.EC.Persistence.Query;
 using Bentley.DgnPlatformNET;
-using Bentley.ECObjects;
 using Bentley.DgnPlatformNET.DgnEC;
 using Bentley.DgnPlatformNET.Elements;
 using Bentley.ECObjects.Schema;
 using Bentley.GeometryNET;
 using Bentley.ECObjects.Instance;
+using DgnEC = Bentley.DgnPlatformNET.DgnEC;
+using Bentley.CifNET.GeometryModel.SDK;
 
 namespace WelleZo
 {
@@ -366,6 +367,7 @@ namespace WelleZo
                                         else if (tempField.propFieldName.ToUpper() == Globals.strScale2ITProp.ToUpper())
                                         {
                                             sheetTemplate.propscaleField = tempField;
+                                            tempField.propexcelImportselAction = new ScaleInfoAction();
                                             tempField.propFoundActions = foundScales;
                                             tempField.propActionButtonCaption = "Set Scale";
                                             tempField.propActionButtonToolTip = "Click to update scale values for selected Scale, Values are not saved until Update Values is selected!";
@@ -467,6 +469,7 @@ namespace WelleZo
                                         else if (tempField.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper())
                                         {
                                             sheetTemplate.propsheetRangeField = tempField;
+                                            tempField.propexcelImportselAction = new SheetRangeAction();
                                             if (foundRanges.Count > 0)
                                             {
                                                 tempField.propFoundActions = foundRanges;
@@ -806,6 +809,65 @@ namespace WelleZo
             }
 
             return foundItems;
+        }
+        public static ObservableCollection<GenericAction> getSheetRanges2(DgnModel sheetModel, DgnFile file)
+        {
+            ObservableCollection<GenericAction> foundRanges = new ObservableCollection<GenericAction>();
+
+            // Station text is hundreds, "+", then the rest with two digits, and two decimals only
+            // when it has a fraction: 1000 gives "10+00", 1234.5 gives "12+34.50".
+            string stationText(double station)
+            {
+                double value = Math.Round(Math.Abs(station), 2);
+                double hundreds = Math.Floor(value / 100);
+                double rest = Math.Round(value - hundreds * 100, 2);
+                return (station < 0 ? "-" : "") + hundreds.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + "+" +
+                       rest.ToString(rest == Math.Floor(rest) ? "00" : "00.00", System.Globalization.CultureInfo.InvariantCulture);
+            }
+
+            foreach (DgnAttachment attachment in sheetModel.GetDgnAttachments())
+            {
+                CivilNamedBoundary boundary = CivilNamedBoundary.GetFromDgnAttachment(attachment);
+                NBType type;
+                if (boundary == null || Enum.TryParse(boundary.BoundaryType.ToString(), out type) == false)
+                {
+                    continue;
+                }
+
+                SheetRangeAction range = new SheetRangeAction() { proptype = type };
+                Alignment alignment = boundary.Alignment;
+                if (alignment != null)
+                {
+                    range.propAlignName = getITCommonName(alignment.Element) ?? alignment.Name;
+                    range.propstartStationdbl = boundary.StartStation;
+                    range.propendStationdbl = boundary.EndStation;
+                    range.propstartStation = stationText(boundary.StartStation);
+                    range.propendStation = stationText(boundary.EndStation);
+                    range.propTitle = type.ToString() + " - " + range.propAlignName;
+                    range.propSubTitle1 = "STA. " + range.propstartStation + " TO STA." + range.propendStation;
+                    range.propisValid = true;
+                    range.propDisplayString = type.ToString() + "~" + range.propAlignName + "~" + range.propstartStation + "~" + range.propendStation;
+                }
+                else
+                {
+                    range.propDisplayString = type.ToString() + "~Failed~Failed~Failed";
+                }
+
+                // The display string is the type~alignment~start~end key the Excel export writes, so
+                // attachments showing the same range share one action, which counts them.
+                SheetRangeAction sameRange = foundRanges.FirstOrDefault(x => x.propDisplayString == range.propDisplayString) as SheetRangeAction;
+                if (sameRange != null)
+                {
+                    sameRange.propNumberCombinedBoundaries++;
+                }
+                else
+                {
+                    range.propNumberCombinedBoundaries = 1;
+                    foundRanges.Add(range);
+                }
+            }
+
+            return foundRanges;
         }
         public static string getITCommonName(Element alignmentElement)
         {

@@ -8,9 +8,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Bentley.CifNET.OpenRoads.Roadway;
 using System.Reflection;
-using Bentley.Civil;
 using Bentley.DgnPlatformNET;
 using Bentley.DgnPlatformNET.DgnEC;
 using Bentley.DgnPlatformNET.Elements;
@@ -18,8 +16,6 @@ using Bentley.ECObjects.Instance;
 using Bentley.GeometryNET;
 using Bentley.MstnPlatformNET;
 using ODOTPWWrappers;
-using Bentley.Civil.Alignment;
-using Bentley.SheetsExcelConnectorLib;
 using Method = System.Reflection.MethodInfo;
 
 namespace WelleZo
@@ -561,6 +557,23 @@ namespace WelleZo
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// The item type library of that name from the first configured DGNLIB that holds it, or
+        /// null when none does.
+        /// </summary>
+        public static ItemTypeLibrary GetItemTypeLibrary(string libraryName)
+        {
+            foreach (DgnFile dgnLib in new DgnLibIterator(DgnLibSelector.All))
+            {
+                ItemTypeLibrary library = ItemTypeLibrary.FindByName(libraryName, dgnLib);
+                if (library != null)
+                {
+                    return library;
+                }
+            }
+            return null;
         }
 
         /// <summary>

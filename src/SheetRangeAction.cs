@@ -8,6 +8,7 @@ namespace WelleZo
         /// </summary>
         public string propstartStation { get; set; } = "";
         public string propendStation { get; set; } = "";
+        public string propAlignName { get; set; } = "";
         public string propAlignProfileName { get; set; } = "";
         public string propTitle { get; set; } = "";
         public string propSubTitle1 { get; set; } = "";
@@ -22,6 +23,7 @@ namespace WelleZo
         public double propendStationdbl { get; set; }
         public int propNumberCombinedBoundaries { get; set; }
         public bool propisValid { get; set; }
+        public NBType proptype { get; set; }
 
     }
 }

@@ -50,7 +50,7 @@ namespace WelleZo.Tests
             SheetRangeAction[] found = ranges();
 
             Assert.Equal(2, found.Length);
-            Assert.Equal(new[] { NBType.Plan, NBType.Profile }, found.Select(r => r.proptype));
+            Assert.Equal(new[] { NBType.Plan, NBType.Profile }, found.Select(r => r.proptype).ToArray());
             Assert.Equal("STA. 10+00 TO STA.20+00", found[0].propSubTitle1);
             Assert.Equal("Plan - CL", found[0].propTitle);
             Assert.Equal("Profile - CL", found[1].propTitle);

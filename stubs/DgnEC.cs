@@ -394,11 +394,9 @@ namespace Bentley.DgnPlatformNET.DgnEC
     {
         public FindInstancesScopeOption(DgnECHostType hostType, bool searchPublicChildren)
         {
-            HostType = hostType;
             SearchPublicChildren = searchPublicChildren;
         }
 
-        public DgnECHostType HostType { get; }
         public bool SearchPublicChildren { get; set; }
     }
 

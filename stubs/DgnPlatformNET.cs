@@ -156,10 +156,7 @@ namespace Bentley.DgnPlatformNET
 
         public bool IsOpen => openReferences.Count > 0;
         public bool IsLoaded { get; private set; }
-        public bool IsReadOnly => ReadOnlyOnDisk || (IsOpen && openReferences.Last());
-
-        /// <summary>Test setup: the file on disk cannot be written.</summary>
-        public bool ReadOnlyOnDisk { get; set; }
+        public bool IsReadOnly => IsOpen && openReferences.Last();
 
         private static string Key(string path)
         {

@@ -100,11 +100,6 @@ namespace Bentley.DgnPlatformNET.Elements
         public DgnModel DgnModel { get; private set; }
         public bool IsInvisible { get; set; }
 
-        public IEnumerable<Element> GetChildren()
-        {
-            return children.ToList();
-        }
-
         public StatusInt AddToModel()
         {
             if (inModel || ParentElement != null || DgnModel.GetDgnFile().IsReadOnly)
@@ -125,21 +120,6 @@ namespace Bentley.DgnPlatformNET.Elements
             }
             DgnModel.elements.Remove(this);
             inModel = false;
-            return StatusInt.Success;
-        }
-
-        /// <summary>Puts this element in original's place in the model, keeping its id.</summary>
-        public StatusInt ReplaceInModel(Element original)
-        {
-            int index = DgnModel.elements.IndexOf(original);
-            if (index < 0 || DgnModel.GetDgnFile().IsReadOnly)
-            {
-                return StatusInt.Error;
-            }
-            original.inModel = false;
-            DgnModel.elements[index] = this;
-            ElementId = original.ElementId;
-            inModel = true;
             return StatusInt.Success;
         }
 
@@ -241,15 +221,10 @@ namespace Bentley.DgnPlatformNET.Elements
 
     public partial class CellHeaderElement : DisplayableElement
     {
-        private DPoint3d origin;
-        private DMatrix3d rotation;
-
         public CellHeaderElement(DgnModel model, string cellName, DPoint3d origin, DMatrix3d rotation, IList<Element> children)
             : base(model, MSElementType.CellHeader)
         {
             CellName = cellName;
-            this.origin = origin;
-            this.rotation = rotation;
             foreach (Element child in children)
             {
                 Adopt(child);
@@ -257,23 +232,6 @@ namespace Bentley.DgnPlatformNET.Elements
         }
 
         public string CellName { get; }
-
-        public void GetTransformOrigin(out DPoint3d origin)
-        {
-            origin = this.origin;
-        }
-
-        public void GetOrientation(out DMatrix3d rotation)
-        {
-            rotation = this.rotation;
-        }
-
-        public override StatusInt ApplyTransform(TransformInfo transform)
-        {
-            origin = transform.Transform * origin;
-            rotation = transform.Transform.Matrix * rotation;
-            return base.ApplyTransform(transform);
-        }
     }
 
     public class ExtendedNonGraphicsElement : Element

@@ -16,11 +16,6 @@ namespace Bentley.GeometryNET
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }
-
-        public static DVector3d operator *(double factor, DVector3d v)
-        {
-            return new DVector3d(factor * v.X, factor * v.Y, factor * v.Z);
-        }
     }
 
     public struct DPoint3d
@@ -69,7 +64,6 @@ namespace Bentley.GeometryNET
         public bool IsNull => Low.X > High.X || Low.Y > High.Y || Low.Z > High.Z;
         public double XSize => IsNull ? 0 : High.X - Low.X;
         public double YSize => IsNull ? 0 : High.Y - Low.Y;
-        public double ZSize => IsNull ? 0 : High.Z - Low.Z;
 
         public static DRange3d FromPoints(params DPoint3d[] points)
         {
@@ -118,17 +112,6 @@ namespace Bentley.GeometryNET
             return new DVector3d(Dot(m.RowX, v), Dot(m.RowY, v), Dot(m.RowZ, v));
         }
 
-        public static DMatrix3d operator *(DMatrix3d a, DMatrix3d b)
-        {
-            DVector3d colX = b * new DVector3d(1, 0, 0);
-            DVector3d colY = b * new DVector3d(0, 1, 0);
-            DVector3d colZ = b * new DVector3d(0, 0, 1);
-            return new DMatrix3d(
-                new DVector3d(Dot(a.RowX, colX), Dot(a.RowX, colY), Dot(a.RowX, colZ)),
-                new DVector3d(Dot(a.RowY, colX), Dot(a.RowY, colY), Dot(a.RowY, colZ)),
-                new DVector3d(Dot(a.RowZ, colX), Dot(a.RowZ, colY), Dot(a.RowZ, colZ)));
-        }
-
         private static double Dot(DVector3d a, DVector3d b)
         {
             return a.X * b.X + a.Y * b.Y + a.Z * b.Z;
@@ -141,29 +124,14 @@ namespace Bentley.GeometryNET
         public DMatrix3d Matrix { get; private set; }
         public DVector3d Translation { get; private set; }
 
-        public static DTransform3d Identity => FromMatrixAndTranslation(DMatrix3d.Identity, DPoint3d.Zero);
-
         public static DTransform3d FromMatrixAndTranslation(DMatrix3d matrix, DPoint3d translation)
         {
             return new DTransform3d { Matrix = matrix, Translation = translation - DPoint3d.Zero };
         }
 
-        /// <summary>Applies the matrix about fixedPoint, which stays where it is.</summary>
-        public static DTransform3d FromMatrixAndFixedPoint(DMatrix3d matrix, DPoint3d fixedPoint)
-        {
-            DVector3d moved = matrix * (fixedPoint - DPoint3d.Zero);
-            return FromMatrixAndTranslation(matrix, new DPoint3d(fixedPoint.X - moved.X, fixedPoint.Y - moved.Y, fixedPoint.Z - moved.Z));
-        }
-
         public static DPoint3d operator *(DTransform3d t, DPoint3d p)
         {
             return DPoint3d.Zero + (t.Matrix * (p - DPoint3d.Zero)) + t.Translation;
-        }
-
-        /// <summary>The transform that applies b first, then a.</summary>
-        public static DTransform3d operator *(DTransform3d a, DTransform3d b)
-        {
-            return FromMatrixAndTranslation(a.Matrix * b.Matrix, a * (DPoint3d.Zero + b.Translation));
         }
     }
 }

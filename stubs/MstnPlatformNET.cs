@@ -1,6 +1,6 @@
 // Stands in for MicroStation's Bentley.MstnPlatformNET: the AddIn base class and attribute through which
-// MicroStation loads the add-in, and the Session with the active design file. The host (a test or the
-// example) sets the active file with Session.SetActiveDgnFile; the session holds it open and loaded.
+// MicroStation loads the add-in, and the Session with the active design file, which is the one the
+// configuration variable _DGNFILE names.
 using System;
 using Bentley.DgnPlatformNET;
 
@@ -23,30 +23,20 @@ namespace Bentley.MstnPlatformNET
 
     public class Session
     {
-        private DgnFile activeFile;
-
         private Session()
         {
         }
 
         public static Session Instance { get; } = new Session();
 
+        /// <summary>The design file named by the configuration variable _DGNFILE (an empty new one
+        /// when none is registered there), held open and loaded by the session.</summary>
         public DgnFile GetActiveDgnFile()
         {
-            return activeFile;
-        }
-
-        /// <summary>Makes file the active design file; the previous one is released by the session.</summary>
-        public static void SetActiveDgnFile(DgnFile file)
-        {
-            Instance.activeFile?.Release();
-            Instance.activeFile = file;
-            if (file != null)
-            {
-                StatusInt status;
-                file.Open(false);
-                file.LoadDgnFile(out status);
-            }
+            string path = ConfigurationManager.GetVariable("_DGNFILE") ?? "Untitled.dgn";
+            DgnFile file = DgnFile.Find(path) ?? new DgnFile(path);
+            file.OpenByHost(false);
+            return file;
         }
     }
 }

@@ -68,8 +68,9 @@ namespace WelleZo
         /// <summary>
         /// Runs one job at a time: clears the results log, awaits the job with a new token and
         /// then shows the log, resets the wait cursor and refreshes the filters and the sheet list.
+        /// After a job that changes several sheets, the selected sheet's fields are shown again.
         /// </summary>
-        private async Task runJob(Func<CancellationToken, Task> job)
+        private async Task runJob(Func<CancellationToken, Task> job, bool showSelectedFields = false)
         {
             if (cts != null)
             {
@@ -102,6 +103,10 @@ namespace WelleZo
                 Mouse.OverrideCursor = null;
                 txtResults.Text = Globals.strResultsList;
                 refreshFilters();
+                if (showSelectedFields && lviewSheets.SelectedItems.Count == 1)
+                {
+                    Methods.refreshFieldListDisplay((Sheet)lviewSheets.SelectedItem);
+                }
             }
         }
 
@@ -190,7 +195,7 @@ namespace WelleZo
             {
                 Methods.VerifyAllDisplayed();
                 return Task.CompletedTask;
-            });
+            }, true);
         }
 
         private async void btnRefreshAll_Click(object sender, RoutedEventArgs e)
@@ -199,7 +204,7 @@ namespace WelleZo
             {
                 Methods.RefreshAllDisplayed();
                 return Task.CompletedTask;
-            });
+            }, true);
         }
 
         private async void btnUpdateValues_Click(object sender, RoutedEventArgs e)
@@ -215,17 +220,17 @@ namespace WelleZo
         {
             List<object> selected = lviewSheets.SelectedItems.Cast<object>().ToList();
             await runJob(ct => Methods.bulkActionSelected(chkUpdateRanges.IsChecked, chkUpdateScales.IsChecked, ct,
-                selected));
+                selected), true);
         }
 
         private async void btnApplyAll_Click(object sender, RoutedEventArgs e)
         {
-            await runJob(ct => Methods.bulkActionAllDisplayed(chkUpdateRanges.IsChecked, chkUpdateScales.IsChecked, ct));
+            await runJob(ct => Methods.bulkActionAllDisplayed(chkUpdateRanges.IsChecked, chkUpdateScales.IsChecked, ct), true);
         }
 
         private async void btnAgencyBoxes_Click(object sender, RoutedEventArgs e)
         {
-            await runJob(ct => Methods.updateforAgencyCell(ct));
+            await runJob(ct => Methods.updateforAgencyCell(ct), true);
         }
 
         private async void btnExport_Click(object sender, RoutedEventArgs e)
@@ -236,7 +241,7 @@ namespace WelleZo
         private async void btnImport_Click(object sender, RoutedEventArgs e)
         {
             IntPtr hWnd = new WindowInteropHelper(this).Handle;
-            await runJob(ct => Methods.importfromExcel(hWnd, ct));
+            await runJob(ct => Methods.importfromExcel(hWnd, ct), true);
         }
 
         private async void btnLoad_Click(object sender, RoutedEventArgs e)

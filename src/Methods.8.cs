@@ -11,6 +11,7 @@ using Bentley.DgnPlatformNET;
 using System.Net.Http;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -121,7 +122,7 @@ namespace WelleZo
             {
                 cursheet.propShowinWindow = (engFolder == null || engFolder == "All" || cursheet.propFolder == engFolder) &&
                                             (discipline == null || discipline == "All" || cursheet.propDiscipline == discipline ||
-                                             (discipline.EndsWith("\\") && cursheet.propDiscipline.StartsWith(discipline)));
+                                             (discipline.EndsWith("\\") && cursheet.propDiscipline.ToUpper().StartsWith(discipline.ToUpper())));
             }
         }
 
@@ -145,7 +146,8 @@ namespace WelleZo
             {
                 folder.Items.Add(getFolderItem(subFolder));
             }
-            foreach (string file in Directory.GetFiles(folderPath, "*.dgn"))
+            // On Windows "*.dgn" also matches .dgnlib and .dgnws files.
+            foreach (string file in Directory.GetFiles(folderPath, "*.dgn").Where(x => Path.GetExtension(x).ToUpper() == ".DGN"))
             {
                 folder.Items.Add(new FileItem() { Name = Path.GetFileName(file), Path = file, fileExtention = ".dgn" });
             }
@@ -213,11 +215,13 @@ namespace WelleZo
         }
 
         /// <summary>
-        /// The names of the sheet models of a file, opened read-only; null when it cannot be
-        /// loaded.
+        /// The names of the sheet models of a file, opened read-only, with the file's Title and
+        /// Comments; null when it cannot be loaded.
         /// </summary>
-        public static List<string> getSheetModelNames(string localPath)
+        public static List<string> getSheetModelNames(string localPath, out string title, out string comments)
         {
+            title = "";
+            comments = "";
             DgnFileOwner dgnFileOwner = DgnFile.Create(DgnDocument.CreateForLocalFile(localPath), DgnFileOpenMode.ReadOnly);
             DgnFile loadedFile = dgnFileOwner.DgnFile;
             StatusInt status;
@@ -230,6 +234,17 @@ namespace WelleZo
             if (status == StatusInt.Success && loadedFile.IsLoaded)
             {
                 sheetModels = new List<string>();
+                foreach (IDgnECInstance instance in DgnECManager.Manager.GetFileProperties(loadedFile, ECQueryProcessFlags.DontIncludeDisplayLabel |
+                                                                                                       ECQueryProcessFlags.DontIncludeTypeName |
+                                                                                                       ECQueryProcessFlags.DontResolveEnumerators))
+                {
+                    if (instance.ClassDefinition.Name == "DgnFileProperties")
+                    {
+                        comments = instance.GetAsString("Comments");
+                        title = instance.GetAsString("Title");
+                        break;
+                    }
+                }
                 foreach (ModelIndex modelIndex in loadedFile.GetModelIndexCollection())
                 {
                     if (modelIndex.ModelType == DgnModelType.Sheet)
@@ -263,8 +278,11 @@ namespace WelleZo
             {
                 ct.ThrowIfCancellationRequested();
                 MainWindow.s_window.Dispatcher.Invoke(() => { MainWindow.s_window.lblProgress.Content = "Loading " + file.Path; });
+                await Task.Delay(1);
                 List<string> sheetModels = null;
                 InitialFile initialFile = null;
+                string title = "";
+                string comments = "";
                 try
                 {
                     initialFile = getInitialFile(file.Path, file.PWFolderID, file.PWDocID);
@@ -274,7 +292,7 @@ namespace WelleZo
                         file.CopiedOutPath = initialFile.localpath;
                     }
                     Globals.IntitialFileList.Add(initialFile);
-                    sheetModels = getSheetModelNames(initialFile.localpath);
+                    sheetModels = getSheetModelNames(initialFile.localpath, out title, out comments);
                 }
                 catch (Exception)
                 {
@@ -290,7 +308,27 @@ namespace WelleZo
                     {
                         propAgencyCellInfo = new AgencyCellMethods(),
                         propDiscipline = initialFile.discipline,
-                        propFields = new List<Field>(),
+                        // Title and Comments belong to the file: every sheet holds them as its first
+                        // two fields, as Load from Excel gives them.
+                        propFields = new List<Field>()
+                        {
+                            new Field
+                            {
+                                propDataTemplate = "",
+                                propFieldName = "Title Property",
+                                propFieldValue = title,
+                                propLocked = false,
+                                propShowinWindow = true
+                            },
+                            new Field
+                            {
+                                propDataTemplate = "",
+                                propFieldName = "Comments Property",
+                                propFieldValue = comments,
+                                propLocked = false,
+                                propShowinWindow = true
+                            }
+                        },
                         propFileID = initialFile.fileID,
                         propFileName = Path.GetFileName(initialFile.filepath),
                         propFilePath = initialFile.filepath,

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using Bentley.DgnPlatformNET;
+using Bentley.DgnPlatformNET.DgnEC;
 using ODOTPWWrappers;
 using Xunit;
 
@@ -48,16 +50,23 @@ namespace WelleZo.Tests
         }
 
         [Fact]
-        public void OnlySheetModelsAreFoundAndAnUnknownFileGivesNull()
+        public void OnlySheetModelsAreFoundWithTheFileTitleAndCommentsAndAnUnknownFileGivesNull()
         {
             DgnFile file = new DgnFile("workset-sheets.dgn");
             DgnModelStatus status;
             file.CreateNewModel(out status, "Design", DgnModelType.Normal, true, null);
             file.CreateNewModel(out status, "Plan 1", DgnModelType.Sheet, false, null);
             file.CreateNewModel(out status, "Plan 2", DgnModelType.Sheet, false, null);
+            IDgnECInstance fileProperties = DgnECManager.Manager.GetFileProperties(file, ECQueryProcessFlags.SearchAllClasses).First();
+            fileProperties.SetAsString("Title", "Main Street");
+            fileProperties.SetAsString("Comments", "Phase 1");
+            fileProperties.WriteChanges();
+            string title;
+            string comments;
 
-            Assert.Equal(new[] { "Plan 1", "Plan 2" }, Methods.getSheetModelNames("workset-sheets.dgn"));
-            Assert.Null(Methods.getSheetModelNames("not-there.dgn"));
+            Assert.Equal(new[] { "Plan 1", "Plan 2" }, Methods.getSheetModelNames("workset-sheets.dgn", out title, out comments));
+            Assert.Equal(new[] { "Main Street", "Phase 1" }, new[] { title, comments });
+            Assert.Null(Methods.getSheetModelNames("not-there.dgn", out title, out comments));
         }
     }
 }

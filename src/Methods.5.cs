@@ -846,12 +846,14 @@ namespace WelleZo
                     range.propTitle = type.ToString() + " - " + range.propAlignName;
                     range.propSubTitle1 = "STA. " + range.propstartStation + " TO STA." + range.propendStation;
                     range.propisValid = true;
-                    range.propDisplayString = type.ToString() + "~" + range.propAlignName + "~" + range.propstartStation + "~" + range.propendStation;
                 }
                 else
                 {
-                    range.propDisplayString = type.ToString() + "~Failed~Failed~Failed";
+                    range.propAlignName = "Failed";
+                    range.propstartStation = "Failed";
+                    range.propendStation = "Failed";
                 }
+                range.propDisplayString = type.ToString() + "~" + range.propAlignName + "~" + range.propstartStation + "~" + range.propendStation;
 
                 // The display string is the type~alignment~start~end key the Excel export writes, so
                 // attachments showing the same range share one action, which counts them.

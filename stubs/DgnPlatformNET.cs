@@ -49,7 +49,6 @@ namespace Bentley.DgnPlatformNET
     public enum DgnModelRefType
     {
         Root,
-        Reference,
         DisplaySetElem
     }
 
@@ -344,7 +343,7 @@ namespace Bentley.DgnPlatformNET
 
     public class DgnModelRef
     {
-        public DgnModelRefType ModelRefType { get; set; } = DgnModelRefType.Root;
+        public DgnModelRefType ModelRefType { get; } = DgnModelRefType.Root;
     }
 
     public partial class DgnModel

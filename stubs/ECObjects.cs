@@ -9,15 +9,11 @@ namespace Bentley.ECObjects.Schema
 {
     public enum SchemaMatchType
     {
-        Identical,
-        Exact,
-        LatestCompatible,
-        Latest
+        LatestCompatible
     }
 
     public interface IECType
     {
-        string Name { get; }
     }
 
     public interface IECProperty
@@ -42,9 +38,7 @@ namespace Bentley.ECObjects.Schema
 
     internal class ECType : IECType
     {
-        internal static readonly ECType String = new ECType { Name = "string" };
-
-        public string Name { get; private set; }
+        internal static readonly ECType String = new ECType();
     }
 
     internal class ECProperty : IECProperty

@@ -1,7 +1,8 @@
 // Stands in for MicroStation's element API (Bentley.DgnPlatformNET.Elements, MSElement, ElementId,
 // TransformInfo, ElementCopyContext). Elements live in a DgnModel's in-memory list once added; a cell
-// holds its children, which get the cell as ParentElement. Ranges are computed from the points, and
-// transforms move the points, the children and a cell's origin and orientation.
+// holds its children, which get the cell as ParentElement. A shape's range comes from its points and a
+// cell's from its children; a transform moves a shape's points and a cell's children, and a copy takes
+// the children and item type instances along.
 using System.Collections.Generic;
 using System.Linq;
 using Bentley.DgnPlatformNET.DgnEC;
@@ -13,7 +14,6 @@ namespace Bentley.DgnPlatformNET
     public enum MSElementType
     {
         CellHeader = 2,
-        Line = 3,
         Shape = 6,
         SharedCellDefinition = 34,
         DgnStoreHeader = 38,
@@ -46,11 +46,6 @@ namespace Bentley.DgnPlatformNET
         public static explicit operator long(ElementId id)
         {
             return id.value;
-        }
-
-        public override string ToString()
-        {
-            return value.ToString();
         }
     }
 
@@ -98,7 +93,7 @@ namespace Bentley.DgnPlatformNET.Elements
         public ElementId ElementId { get; private set; }
         public Element ParentElement { get; private set; }
         public DgnModel DgnModel { get; private set; }
-        public bool IsInvisible { get; set; }
+        public bool IsInvisible { get; }
 
         public StatusInt AddToModel()
         {

@@ -13,9 +13,9 @@ namespace Bentley.GeometryNET
             Z = z;
         }
 
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Z { get; set; }
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
     }
 
     public struct DPoint3d
@@ -29,9 +29,9 @@ namespace Bentley.GeometryNET
 
         public static DPoint3d Zero => new DPoint3d(0, 0, 0);
 
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Z { get; set; }
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
 
         public static DPoint3d operator +(DPoint3d p, DVector3d v)
         {
@@ -41,11 +41,6 @@ namespace Bentley.GeometryNET
         public static DVector3d operator -(DPoint3d a, DPoint3d b)
         {
             return new DVector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        }
-
-        public override string ToString()
-        {
-            return "(" + X + ", " + Y + ", " + Z + ")";
         }
     }
 

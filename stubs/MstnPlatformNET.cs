@@ -27,15 +27,23 @@ namespace Bentley.MstnPlatformNET
         {
         }
 
+        private DgnFile activeFile;
+
         public static Session Instance { get; } = new Session();
 
         /// <summary>The design file named by the configuration variable _DGNFILE (an empty new one
-        /// when none is registered there), held open and loaded by the session.</summary>
+        /// when none is registered there). The session opens it once with a reference of its own, so
+        /// a caller releasing its own handle to that file leaves it open and loaded.</summary>
         public DgnFile GetActiveDgnFile()
         {
             string path = ConfigurationManager.GetVariable("_DGNFILE") ?? "Untitled.dgn";
             DgnFile file = DgnFile.Find(path) ?? new DgnFile(path);
-            file.OpenByHost(false);
+            if (file != activeFile)
+            {
+                file.Open(false);
+                file.LoadDgnFile(out _);
+                activeFile = file;
+            }
             return file;
         }
     }

@@ -33,11 +33,11 @@ namespace WelleZo.Tests
         private static ItemTypeLibrary SheetLibrary(DgnFile file)
         {
             ItemTypeLibrary library = new ItemTypeLibrary("ODOT", file, false);
+            library.AddItemType("Other").AddProperty("Unrelated");
             ItemType sheetItem = library.AddItemType("TitleBlockSheet");
             sheetItem.AddProperty("SheetNumber").Label = "Sheet Number";
             sheetItem.AddProperty("XBaseLength");
             sheetItem.AddProperty("YBaseLength");
-            library.AddItemType("Other").AddProperty("Unrelated");
             library.Write();
             return library;
         }
@@ -83,7 +83,7 @@ namespace WelleZo.Tests
         public void AgencyDefaultsComeFromBorderCellsWithMissingValuesLeftAtZero()
         {
             DgnFile cellLib = new DgnFile("cells.cel");
-            ItemType sheetItem = SheetLibrary(cellLib).ItemTypes.First();
+            ItemType sheetItem = SheetLibrary(cellLib).GetItemTypeByName("TitleBlockSheet");
             new DgnECInstance(NewShape(NewModel(cellLib, "BORDER_A")), sheetItem).SetAsString("XBaseLength", "34");
             new DgnECInstance(NewShape(NewModel(cellLib, "AGENCY_1")), sheetItem).SetAsString("XBaseLength", "5");
             Environment.SetEnvironmentVariable("MS_CELLLIST", "cells.cel");
@@ -110,7 +110,7 @@ namespace WelleZo.Tests
 
             Environment.SetEnvironmentVariable("SOLRIMEX_SheetItemTypesInfo", "x~ODOT");
             Methods.updateItemTypeLibInFile(target);
-            Assert.Equal(new[] { "TitleBlockSheet", "Other" }, ItemTypeLibrary.FindByName("ODOT", target).ItemTypes.Select(x => x.Name));
+            Assert.Equal(new[] { "Other", "TitleBlockSheet" }, ItemTypeLibrary.FindByName("ODOT", target).ItemTypes.Select(x => x.Name));
             Environment.SetEnvironmentVariable("SOLRIMEX_SheetItemTypesInfo", null);
         }
 

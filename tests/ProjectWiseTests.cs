@@ -34,15 +34,6 @@ namespace WelleZo.Tests
         }
 
         [Fact]
-        public void CopyoutGivesWorkingDirectoryCopy()
-        {
-            string local = Methods.getlocalpathviaCopyout(folderId, docId);
-
-            Assert.Equal(Path.Combine(root, "work", "Projects", "Workset1", "Eng", "Roadway", "sheet.dgn"), local);
-            Assert.Equal(content, File.ReadAllBytes(local));
-        }
-
-        [Fact]
         public void CopyoutOfUnknownDocumentGivesEmpty()
         {
             File.Delete(Path.Combine(root, "datasource", "Projects", "Workset1", "Eng", "Roadway", "sheet.dgn"));

@@ -97,6 +97,7 @@ namespace WelleZo.Tests
 
             Assert.False(range.propisValid);
             Assert.Equal(NBType.Profile, range.proptype);
+            Assert.Equal(new[] { "Failed", "Failed", "Failed" }, new[] { range.propAlignName, range.propstartStation, range.propendStation });
         }
     }
 }

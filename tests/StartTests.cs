@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Resources;
 using System.Xml.Linq;
 using Xunit;
 
@@ -20,6 +21,9 @@ namespace WelleZo.Tests
             MethodInfo run = typeof(WelleZoApp).GetMethod("Run", BindingFlags.Instance | BindingFlags.NonPublic);
 
             Assert.Equal(0, run.Invoke(app, new object[] { new string[0] }));
+            Assert.Same(app, typeof(WelleZoApp).GetProperty("Instance", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
+            ResourceManager resources = (ResourceManager)typeof(WelleZoApp).GetProperty("ResourceManager", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            Assert.Equal("WelleZo.Properties.Resources", resources.BaseName);
 
             XDocument table = XDocument.Load(addIn.GetManifestResourceStream("CommandTable.xml"));
             string[] functions = table.Descendants().Where(x => x.Name.LocalName == "KeyinHandler")

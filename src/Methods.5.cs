@@ -552,10 +552,9 @@ namespace WelleZo
                                         foreach (GenericAction action in rangecheck.propFoundActions)
                                         {
                                             SheetRangeAction curaction = (SheetRangeAction)action;
-                                            // This assumes the stored range field's
-                                            // propexcelImportselAction is a SheetRangeAction; a
-                                            // null value or another type throws and is caught by
-                                            // the outer handler, which ends verification.
+                                            // The stored range field's propexcelImportselAction is
+                                            // the SheetRangeAction that VerifySheet or Load from
+                                            // Excel gave it.
                                             if ((curSreadsheetRange.propexcelImportselAction as SheetRangeAction).proptype == curaction.proptype)
                                             {
                                                 if ((curSreadsheetRange.propexcelImportselAction as SheetRangeAction).propAlignName == curaction.propAlignName)

@@ -188,12 +188,12 @@ namespace Bentley.DgnPlatformNET
             openReferences.Add(readOnly);
         }
 
-        /// <summary>How the session and the configured libraries hold a file: open and loaded.</summary>
-        internal void OpenByHost(bool readOnly)
+        /// <summary>How the configured libraries hold a file: open read-only and loaded.</summary>
+        internal void OpenByHost()
         {
             if (!IsOpen)
             {
-                Open(readOnly);
+                Open(true);
             }
             IsLoaded = true;
         }
@@ -470,7 +470,7 @@ namespace Bentley.DgnPlatformNET
         {
             foreach (DgnFile file in ConfigurationManager.ListedFiles("MS_DGNLIBLIST"))
             {
-                file.OpenByHost(true);
+                file.OpenByHost();
                 yield return file;
             }
         }
@@ -513,7 +513,7 @@ namespace Bentley.DgnPlatformNET
             }
             foreach (DgnFile file in files)
             {
-                file.OpenByHost(true);
+                file.OpenByHost();
                 foreach (DgnModel model in file.models.ToList())
                 {
                     CellLibraryOptions needed = model.Is3d ? CellLibraryOptions.Include3d : CellLibraryOptions.Include2d;

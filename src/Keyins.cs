@@ -10,14 +10,14 @@ namespace WelleZo
     {
         public static void Open(string unparsed)
         {
-            // Any exception from opening the window is swallowed, so a failed open gives no
-            // message.
+            // A failed open is shown to the user rather than passed on to the host.
             try
             {
                 MainWindow.OpenWindow(unparsed);
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                System.Windows.MessageBox.Show("Failed to open window: " + ex.Message);
             }
         }
 

@@ -203,11 +203,9 @@ namespace WelleZo
 
                     if (intRevDateCol != -1)
                     {
-                        // Converts a zero-based index to a single column letter, so 0 becomes "A"
-                        // and 3 becomes "D". This works only for the first 26 columns.
-                        char colAlpha = (char)(65 + (intRevDateCol));
-                        string colChara = colAlpha.ToString();
-                        worksheet.Range[colChara + "2"].EntireColumn.NumberFormat = "mm-dd-yy";
+                        // Cells takes one-based row and column numbers, so the zero-based index
+                        // needs one added.
+                        worksheet.Cells[2, intRevDateCol + 1].EntireColumn.NumberFormat = "mm-dd-yy";
                     }
 
 
@@ -257,7 +255,7 @@ namespace WelleZo
 
 
 
-                    // The range sheet "rs" mirrors "ss" in layout and is read by the AF
+                    // The range sheet "rs" mirrors "ss" in layout and is read by the sheet-range
                     // drop-downs.
                     newSheet = excelworkbook.Sheets.Add(After: excelworkbook.Sheets[excelworkbook.Sheets.Count]);
 
@@ -297,19 +295,21 @@ namespace WelleZo
 
 
                     // Rows 2 to SheetList.Count+1 match the data rows, including rows left blank
-                    // by hidden sheets.
+                    // by hidden sheets. The scale and sheet-range columns are the two after the
+                    // placed agency cells, one-based allProps.Count + 2 and allProps.Count + 3.
                     for (int i=2; i<= Globals.SheetList.Count + 1; i++)
                     {
-                        worksheet.Range["AE" + i.ToString()].Validation.Delete();
-                        // List validation on AE. The formula finds the row whose key equals A|B in
-                        // ss. It then offsets one column right and takes a width equal to the last
-                        // non-empty text cell in that row's A:Z, minus the key column. Keys are
-                        // searched only in rows 2 to 10000, and options stop at column Z.
-                        worksheet.Range["AE" + i.ToString()].Validation.Add(3, 1, 3, "=OFFSET(INDEX(ss!$A$2:$A$10000,MATCH(A" + i.ToString() + "&\"|\"&B" + i.ToString() + ",ss!$A$2:$A$10000,0)),0,1,1,MATCH(\"*\",INDIRECT(\"ss!$A$\"&ROW(INDEX(ss!$A$2:$A$10000,MATCH(A" + i.ToString() + "&\"|\"&B" + i.ToString() + ",ss!$A$2:$A$10000,0)))&\":$Z$\"&ROW(INDEX(ss!$A$2:$A$10000,MATCH(A" + i.ToString() + "&\"|\"&B" + i.ToString() + ",ss!$A$2:$A$10000,0)))),-1)-1)");
+                        worksheet.Cells[i, allProps.Count + 2].Validation.Delete();
+                        // List validation on the scale column. The formula finds the row whose key
+                        // equals A|B in ss. It then offsets one column right and takes a width
+                        // equal to the last non-empty text cell in that row's A:Z, minus the key
+                        // column. Keys are searched only in rows 2 to 10000, and options stop at
+                        // column Z.
+                        worksheet.Cells[i, allProps.Count + 2].Validation.Add(3, 1, 3, "=OFFSET(INDEX(ss!$A$2:$A$10000,MATCH(A" + i.ToString() + "&\"|\"&B" + i.ToString() + ",ss!$A$2:$A$10000,0)),0,1,1,MATCH(\"*\",INDIRECT(\"ss!$A$\"&ROW(INDEX(ss!$A$2:$A$10000,MATCH(A" + i.ToString() + "&\"|\"&B" + i.ToString() + ",ss!$A$2:$A$10000,0)))&\":$Z$\"&ROW(INDEX(ss!$A$2:$A$10000,MATCH(A" + i.ToString() + "&\"|\"&B" + i.ToString() + ",ss!$A$2:$A$10000,0)))),-1)-1)");
 
-                        worksheet.Range["AF" + i.ToString()].Validation.Delete();
-                        // Same formula against "rs" for the sheet-range column AF.
-                        worksheet.Range["AF" + i.ToString()].Validation.Add(3, 1, 3, "=OFFSET(INDEX(rs!$A$2:$A$10000,MATCH(A" + i.ToString() + "&\"|\"&B" + i.ToString() + ",rs!$A$2:$A$10000,0)),0,1,1,MATCH(\"*\",INDIRECT(\"rs!$A$\"&ROW(INDEX(rs!$A$2:$A$10000,MATCH(A" + i.ToString() + "&\"|\"&B" + i.ToString() + ",rs!$A$2:$A$10000,0)))&\":$Z$\"&ROW(INDEX(rs!$A$2:$A$10000,MATCH(A" + i.ToString() + "&\"|\"&B" + i.ToString() + ",rs!$A$2:$A$10000,0)))),-1)-1)");
+                        worksheet.Cells[i, allProps.Count + 3].Validation.Delete();
+                        // Same formula against "rs" for the sheet-range column.
+                        worksheet.Cells[i, allProps.Count + 3].Validation.Add(3, 1, 3, "=OFFSET(INDEX(rs!$A$2:$A$10000,MATCH(A" + i.ToString() + "&\"|\"&B" + i.ToString() + ",rs!$A$2:$A$10000,0)),0,1,1,MATCH(\"*\",INDIRECT(\"rs!$A$\"&ROW(INDEX(rs!$A$2:$A$10000,MATCH(A" + i.ToString() + "&\"|\"&B" + i.ToString() + ",rs!$A$2:$A$10000,0)))&\":$Z$\"&ROW(INDEX(rs!$A$2:$A$10000,MATCH(A" + i.ToString() + "&\"|\"&B" + i.ToString() + ",rs!$A$2:$A$10000,0)))),-1)-1)");
 
                     }
 
@@ -343,8 +343,21 @@ namespace WelleZo
                 }
                 catch (System.Exception ex)
                 {
-                    // Release failures are ignored here, including null references from an early
-                    // failure. The created Excel instance is left running.
+                    Globals.strResultsList += "Failed, something went wrong during export to excel \n";
+                    Globals.strResultsList += ex.Message + " \n";
+                    // The hidden Excel instance is closed without saving before the references
+                    // are released. Failures here are ignored, including null references from an
+                    // early failure.
+                    try
+                    {
+                        excelworkbook.Close(false);
+                    }
+                    catch { }
+                    try
+                    {
+                        excelApplication.Quit();
+                    }
+                    catch { }
                     try
                     {
                         Marshal.ReleaseComObject(worksheet);
@@ -367,6 +380,8 @@ namespace WelleZo
             }
             catch (System.Exception ex)
             {
+                Globals.strResultsList += "Failed, something went wrong during export to excel \n";
+                Globals.strResultsList += ex.Message + " \n";
                 return false;
             }
         }

@@ -143,16 +143,15 @@ namespace WelleZo
 
                 // Gets the workbook name used to look up an already open Excel instance. If the
                 // third character is a colon, everything from index 3 onward is taken. Otherwise
-                // the text after the second backslash found from index 2 is taken. For example,
-                // "\\srv\share\book.xlsx" gives frompos 5, secondpos 11 and the name "book.xlsx".
+                // the text after the last backslash is taken. For example, both
+                // "C:\Work\Sheets\book.xlsx" and "\\srv\share\book.xlsx" give "book.xlsx".
                 if (strexcelfilepath.Substring(2, 1) == ":")
                 {
                     excelfilename = strexcelfilepath.Substring(3, strexcelfilepath.Length - 3);
                 }
                 else
                 {
-                    int frompos = strexcelfilepath.IndexOf("\\", 2);
-                    int secondpos = strexcelfilepath.IndexOf("\\", frompos + 1);
+                    int secondpos = strexcelfilepath.LastIndexOf("\\");
                     excelfilename = strexcelfilepath.Substring(secondpos + 1, strexcelfilepath.Length - secondpos - 1);
                 }
 
@@ -177,19 +176,17 @@ namespace WelleZo
                     // An Excel instance is only created when the workbook is not already open.
                     // That is what openedfileviaprogram records for cleanup.
                     excel = Activator.CreateInstance(Type.GetTypeFromProgID(Globals.ExcelprogID));
+                    openedfileviaprogram = true;
                     // Waits for the new Excel instance to start before its Workbooks collection is
                     // used.
                     Thread.Sleep(2000);
                     workbook = excel.Workbooks.Open(strexcelfilepath);
-                    openedfileviaprogram = true;
                     MainWindow.s_window.Dispatcher.Invoke(() => { MainWindow.s_window.lblProgress.Content = "Opened File file for import"; });
                     Globals.strResultsList += "Opened File file for import\n";
                 }
 
 
-                // The sheet count comes from the application's Worksheets, while the list is built
-                // from the workbook's own sheets.
-                int sheetscnt = excel.Worksheets.Count;
+                int sheetscnt = workbook.Worksheets.Count;
                 List<String> sheetlist = new List<string>();
 
                 if (sheetscnt > 1)
@@ -986,10 +983,10 @@ namespace WelleZo
                 {
                     if (openedfileviaprogram)
                     {
-                        //the file was opened by code, lets be sure to fully close it
+                        //the file was opened by code, lets be sure to fully close it (no workbook if Open threw)
                         try
                         {
-                            workbook.Close(false);
+                            workbook?.Close(false);
                             excel.Quit();
                         }
                         catch
@@ -1027,7 +1024,10 @@ namespace WelleZo
                 {
                 }
 
-
+                if (ex is OperationCanceledException)
+                {
+                    throw;
+                }
                 return false;
             }
         }

@@ -140,8 +140,7 @@ namespace WelleZo
                 }
                 else
                 {
-                    int i = localfile.IndexOf("\\",2);
-                    int i2 = localfile.IndexOf("\\",i + 1);
+                    int i2 = localfile.LastIndexOf("\\");
                     fileOnlyName = localfile.Substring(i2+1,localfile.Length-i2-1);
                 }
 
@@ -171,11 +170,11 @@ namespace WelleZo
                     // every exit has to close the workbook, quit the instance and release the
                     // references, or an Excel process is left behind.
                     excelApp = Activator.CreateInstance(System.Type.GetTypeFromProgID(Globals.ExcelprogID));
+                    // Set as soon as the instance exists, so the general catch also quits it when
+                    // Open throws.
+                    isExcelOpen = true;
                     System.Threading.Thread.Sleep(2000);
                     excelWkb = excelApp.Workbooks.Open(localfile);
-                    // Set only after Open succeeds. If Open throws, the new instance is neither
-                    // closed nor quit by the general catch; it is only released.
-                    isExcelOpen = true;
 
                     MainWindow.s_window.Dispatcher.Invoke(new Action(() =>
                     {
@@ -186,7 +185,7 @@ namespace WelleZo
 
                 //now show list of sheets to select
                 //if none are left, show message and close
-                int iCount = excelApp.Worksheets.Count;
+                int iCount = excelWkb.Worksheets.Count;
                 List<string> lstWksheets = new List<string>();
                 if (iCount > 1)
                 {
@@ -1238,7 +1237,7 @@ namespace WelleZo
                     {
                         try
                         {
-                            excelWkb.Close(false);
+                            excelWkb?.Close(false);
                             excelApp.Quit();
                         }
                         catch

@@ -64,8 +64,8 @@ namespace WelleZo
                 if (curSheet.propFileID != -1)
                 {
                     string resp = getlocalpathviaCopyout(curSheet.propFolderID, curSheet.propFileID);
-                    // An empty reply means the copy-out failed. The message is logged, but loading
-                    // still goes on with whatever local path the sheet already has.
+                    // An empty reply means the copy-out failed. The sheet is then not verified from
+                    // an older local copy.
                     if (resp != "")
                     {
                         curSheet.propLocalPath = resp;
@@ -74,6 +74,7 @@ namespace WelleZo
                     {
                         Globals.strResultsList = Globals.strResultsList + "Failed to get local copy of " + curSheet.propFilePath + " Model: " + curSheet.propModelName + ", file not Verified! \n";
                         MainWindow.s_window.expendResults.Header = "Failed to get local copy of " + curSheet.propFilePath + " Model: " + curSheet.propModelName + ", file not Verified!";
+                        return false;
                     }
                 }
             }
@@ -83,12 +84,13 @@ namespace WelleZo
             string curComment = "";
 
             DgnFile loadedFile = null;
+            DgnFileOwner dgnFileOwner = null;
             
             try
             {
 
                 //load dgn file here using create at contructor
-                DgnFileOwner dgnFileOwner = DgnFile.Create(DgnDocument.CreateForLocalFile(curSheet.propLocalPath), Bentley.DgnPlatformNET.DgnFileOpenMode.ReadOnly);
+                dgnFileOwner = DgnFile.Create(DgnDocument.CreateForLocalFile(curSheet.propLocalPath), Bentley.DgnPlatformNET.DgnFileOpenMode.ReadOnly);
                 loadedFile = dgnFileOwner.DgnFile;
                 Bentley.DgnPlatformNET.StatusInt loadmodelelements;
                 loadedFile.LoadDgnFile(out loadmodelelements);
@@ -383,14 +385,14 @@ namespace WelleZo
 
                                                 // A scale chosen earlier on the matching field
                                                 // (propexcelImportselAction) is kept when the same
-                                                // display string is found again. This lookup assumes
-                                                // that field's propexcelImportselAction is set.
+                                                // display string is found again. A field without one
+                                                // goes on to the value match below.
                                                 Field current = curSheet.propFields.FirstOrDefault(x => x.propFieldName.ToUpper() == Globals.strScale2ITProp.ToUpper());
                                                 if (current != null)
                                                 {
                                                     foreach (var ac in foundScales)
                                                     {
-                                                        if (ac.propDisplayString == current.propexcelImportselAction.propDisplayString)
+                                                        if (ac.propDisplayString == current.propexcelImportselAction?.propDisplayString)
                                                         {
                                                             tempField.propselAction = ac;
                                                             foundmatch = true;
@@ -547,14 +549,13 @@ namespace WelleZo
                                 {
                                     bool foundfullmatch = false;
                                     Field curSreadsheetRange = curSheet.propFields.FirstOrDefault(x => x.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper()); ;
-                                    if (curSreadsheetRange != null)
+                                    // A stored range field without an import selection goes
+                                    // straight to the text match below.
+                                    if (curSreadsheetRange != null && curSreadsheetRange.propexcelImportselAction is SheetRangeAction)
                                     {
                                         foreach (GenericAction action in rangecheck.propFoundActions)
                                         {
                                             SheetRangeAction curaction = (SheetRangeAction)action;
-                                            // The stored range field's propexcelImportselAction is
-                                            // the SheetRangeAction that VerifySheet or Load from
-                                            // Excel gave it.
                                             if ((curSreadsheetRange.propexcelImportselAction as SheetRangeAction).proptype == curaction.proptype)
                                             {
                                                 if ((curSreadsheetRange.propexcelImportselAction as SheetRangeAction).propAlignName == curaction.propAlignName)
@@ -750,8 +751,8 @@ namespace WelleZo
             }
             catch (Exception)
             {
-                // Any exception above ends up here. The file is released if it loaded, a generic
-                // failure is logged, and refreshedSheet is set back to null.
+                // Any exception above ends up here. The file is released if it loaded, its owner
+                // is disposed, a generic failure is logged, and refreshedSheet is set back to null.
                 if (loadedFile != null)
                 {
                     try
@@ -762,6 +763,13 @@ namespace WelleZo
                     {
 
                     }
+                }
+                try
+                {
+                    dgnFileOwner?.Dispose();
+                }
+                catch
+                {
                 }
                 Globals.strResultsList = Globals.strResultsList + "Failed to verify sheet, Unknown Error Reading Items from " + curSheet.propFilePath + " Model: " + curSheet.propModelName + " \n";
                 MainWindow.s_window.expendResults.Header = "Failed to verify sheet, Unknown Error Reading Items from " + curSheet.propFilePath + " Model: " + curSheet.propModelName;

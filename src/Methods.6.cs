@@ -64,11 +64,10 @@ namespace WelleZo
                         actioninstance.propDisplayString = action.propDisplayString;
                         newlist.Add(actioninstance);
                         // Matching goes by display string, not by reference. If two actions share
-                        // a display string, the last one wins. If no action matches, the copy
-                        // keeps whatever propselAction a new Field starts with. This line reads
-                        // curfield.propselAction without a null check, so a field that has found
-                        // actions but no selection throws here.
-                        if (curAction.propDisplayString == curfield.propselAction.propDisplayString)
+                        // a display string, the last one wins. If no action matches, or the field
+                        // has no selection, the copy keeps whatever propselAction a new Field
+                        // starts with.
+                        if (curAction.propDisplayString == curfield.propselAction?.propDisplayString)
                         {
                             tempfield.propselAction = actioninstance;
                         }
@@ -90,7 +89,7 @@ namespace WelleZo
                         actioninstance.proptype = action.proptype;
                         actioninstance.propisValid = action.propisValid;
                         newlist.Add(actioninstance);
-                        if (curAction.propDisplayString == curfield.propselAction.propDisplayString)
+                        if (curAction.propDisplayString == curfield.propselAction?.propDisplayString)
                         {
                             tempfield.propselAction = actioninstance;
                         }

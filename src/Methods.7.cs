@@ -214,6 +214,7 @@ namespace WelleZo
                                 {
                                     try { SheetFile.Release(); } catch { }
                                     try { tmpDgnFileOwner.Dispose(); } catch { }
+                                    checkInIfCheckedOutHere(selSheet, DocAlreadyCheckedOutByMe);
                                     ct.ThrowIfCancellationRequested();
                                 }
                                 SheetFile.LoadDgnFile(out status);
@@ -228,6 +229,7 @@ namespace WelleZo
 
                                     try { SheetFile.Release(); } catch { }
                                     try { tmpDgnFileOwner.Dispose(); } catch { }
+                                    checkInIfCheckedOutHere(selSheet, DocAlreadyCheckedOutByMe);
                                     return false;
                                 }
                                 MainWindow.s_window.Dispatcher.Invoke(() =>
@@ -317,6 +319,8 @@ namespace WelleZo
                     catch (Exception ex)
                     { }
 
+                    try { tmpDgnFileOwner.Dispose(); } catch { }
+                    checkInIfCheckedOutHere(selSheet, DocAlreadyCheckedOutByMe);
                     ct.ThrowIfCancellationRequested();
                 }
                 //Check if readonly
@@ -338,6 +342,7 @@ namespace WelleZo
                     });
                     Globals.strResultsList = Globals.strResultsList + "    File is readonly!, Failed to update file! \n";
                     try { tmpDgnFileOwner.Dispose(); } catch { }
+                    checkInIfCheckedOutHere(selSheet, DocAlreadyCheckedOutByMe);
                     return false;
                 }
 
@@ -364,6 +369,7 @@ namespace WelleZo
                     });
                     Globals.strResultsList = Globals.strResultsList + "    Failed to load model data\n";
                     try { tmpDgnFileOwner.Dispose(); } catch { }
+                    checkInIfCheckedOutHere(selSheet, DocAlreadyCheckedOutByMe);
                     return false;
                 }
 
@@ -379,6 +385,8 @@ namespace WelleZo
                     catch (Exception ex)
                     { }
 
+                    try { tmpDgnFileOwner.Dispose(); } catch { }
+                    checkInIfCheckedOutHere(selSheet, DocAlreadyCheckedOutByMe);
                     ct.ThrowIfCancellationRequested();
                 }
 
@@ -671,6 +679,7 @@ namespace WelleZo
                     MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Unknown error, Failed to open file";
                 });
                 Globals.strResultsList = Globals.strResultsList + "    Unknown error, Failed to open file \n";
+                checkInIfCheckedOutHere(selSheet, DocAlreadyCheckedOutByMe);
                 return false;
             }
         }

@@ -247,6 +247,7 @@ namespace WelleZo
                                     {
 
                                     }
+                                    checkInIfCheckedOutHere(selSheet, bool_File_ck_out);
                                     ct.ThrowIfCancellationRequested();
                                 }
                                 StatusInt loadStatus;
@@ -272,6 +273,7 @@ namespace WelleZo
                                     {
 
                                     }
+                                    checkInIfCheckedOutHere(selSheet, bool_File_ck_out);
                                     return false;
                                 }
                                 MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File opened");
@@ -347,6 +349,15 @@ namespace WelleZo
                     {
 
                     }
+                    try
+                    {
+                        hFile.Dispose();
+                    }
+                    catch
+                    {
+
+                    }
+                    checkInIfCheckedOutHere(selSheet, bool_File_ck_out);
                     ct.ThrowIfCancellationRequested();
                 }
                 // A read-only open can't be saved, so the run stops before any edit. Nothing in
@@ -375,6 +386,7 @@ namespace WelleZo
                     {
 
                     }
+                    checkInIfCheckedOutHere(selSheet, bool_File_ck_out);
                     return false;
                 }
                 // Verification is run lazily for sheets not yet checked. Its result is re-read
@@ -423,6 +435,7 @@ namespace WelleZo
                         {
 
                         }
+                        checkInIfCheckedOutHere(selSheet, bool_File_ck_out);
                         return false;
                     }
                     else
@@ -440,6 +453,15 @@ namespace WelleZo
                             {
 
                             }
+                            try
+                            {
+                                hFile.Dispose();
+                            }
+                            catch
+                            {
+
+                            }
+                            checkInIfCheckedOutHere(selSheet, bool_File_ck_out);
                             ct.ThrowIfCancellationRequested();
                         }
                         MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Loaded Model");
@@ -808,7 +830,7 @@ namespace WelleZo
                                     // The normal selection is applied after the import selection.
                                     // When both match, propexcelImportselAction ends up equal to
                                     // the normal selection.
-                                    GenericAction firstAction2 = curfield.propFoundActions.FirstOrDefault(x => x.propDisplayString == tempfield.propselAction.propDisplayString);
+                                    GenericAction firstAction2 = curfield.propFoundActions.FirstOrDefault(x => x.propDisplayString == tempfield.propselAction?.propDisplayString);
                                     if (firstAction2 != null)
                                     {
                                         curfield.propselAction = firstAction2;
@@ -896,6 +918,7 @@ namespace WelleZo
                     MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).expendResults.Header = " Sheet not valid and was not updated, " + selSheet.propFileName + ", Model: " + selSheet.propModelName);
                     Globals.strResultsList += "Warning, Sheet not valid and was not updated, " + selSheet.propFileName + ", Model: " + selSheet.propModelName + "\n";
 
+                    checkInIfCheckedOutHere(selSheet, bool_File_ck_out);
                     return false;
                 }
             }
@@ -931,9 +954,21 @@ namespace WelleZo
                 }
                 MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Unknown error, Failed to open file");
                 Globals.strResultsList += "    Unknown error, Failed to open file \n";
+                checkInIfCheckedOutHere(selSheet, bool_File_ck_out);
                 return false;
             }
         }
 
+        /// <summary>
+        /// Checks the sheet's document back in when an update stops early, unless it is a local
+        /// file or the user had it checked out before the update began.
+        /// </summary>
+        public static void checkInIfCheckedOutHere(Sheet selSheet, bool checkedOutBefore)
+        {
+            if (selSheet.propFileID != -1 && checkedOutBefore == false)
+            {
+                ODOTPWWrappers.PWWrappers.aaApi_CheckInDocument(selSheet.propFolderID, selSheet.propFileID);
+            }
+        }
     }
 }

@@ -65,6 +65,8 @@ namespace WelleZo.Models
                     {
                         FolderItem folder = item as FolderItem;
                         folder.PropertyChanged += SubPropertyChanged;
+                        OnPropertyChanged("filecount");
+                        OnPropertyChanged("foldercount");
                     }
                     
                 }
@@ -87,6 +89,8 @@ namespace WelleZo.Models
                     {
                         FolderItem folder = item as FolderItem;
                         folder.PropertyChanged -= SubPropertyChanged;
+                        OnPropertyChanged("filecount");
+                        OnPropertyChanged("foldercount");
                     }
                 }
             }
@@ -106,6 +110,20 @@ namespace WelleZo.Models
             }
             else if (e.PropertyName == "subItemTrigger")
             {
+                OnPropertyChanged("selfilecount");
+                OnPropertyChanged("selfoldercount");
+                subItemTrigger = !subItemTrigger;
+            }
+            // A child's count change is raised here as well, so it reaches every ancestor.
+            else if (e.PropertyName == "filecount" || e.PropertyName == "foldercount")
+            {
+                OnPropertyChanged(e.PropertyName);
+            }
+            // Every count skips hidden children, so showing or hiding one changes them all.
+            else if (e.PropertyName == "visibility")
+            {
+                OnPropertyChanged("filecount");
+                OnPropertyChanged("foldercount");
                 OnPropertyChanged("selfilecount");
                 OnPropertyChanged("selfoldercount");
                 subItemTrigger = !subItemTrigger;

@@ -76,7 +76,7 @@ namespace WelleZo
                         DlgTitle.Append("Select Sheet Manager Excel File"); // set dialog title
 
                         // open the selection dialog so PW user can choose file
-                        if (PWWrappers.aaApi_SelectDocumentDlg(hWnd, DlgTitle, nFileTypeCode, ref nOpenFolderID, ref nOpenDocumentID) != (int)PWConstants.IDOK)
+                        if (PWWrappers.aaApi_SelectDocumentDlg(hWnd, DlgTitle, nFileTypeCode, ref nOpenFolderID, ref nOpenDocumentID) != PWConstants.IDOK)
                         {
                             break;
                         }
@@ -657,13 +657,13 @@ namespace WelleZo
                                                 // FOUNDSCALES and FOUNDSHEETRANGES are not item type
                                                 // fields. Only their column positions are recorded
                                                 // here, for the action matching below.
-                                                if (validatedData[0, y].ToUpper().ToUpper() == "FOUNDSCALES")
+                                                if (validatedData[0, y].ToUpper() == "FOUNDSCALES")
                                                 {
                                                     foundScalesCol = y;
                                                 }
                                                 else
                                                 {
-                                                    if (validatedData[0, y].ToUpper().ToUpper() == "FOUNDSHEETRANGES")
+                                                    if (validatedData[0, y].ToUpper() == "FOUNDSHEETRANGES")
                                                     {
                                                         foundSheetRangeCol = y;
                                                     }
@@ -693,7 +693,7 @@ namespace WelleZo
 
                                                 if (found != null)
                                                 {
-                                                    GenericAction foundaction = found.propFoundActions.FirstOrDefault(z => z.propDisplayString.ToUpper() == validatedData[row, foundScalesCol].ToString().ToUpper());
+                                                    GenericAction foundaction = found.propFoundActions.FirstOrDefault(z => z.propDisplayString.ToUpper() == validatedData[row, foundScalesCol].ToUpper());
 
                                                     if (foundaction != null)
                                                     {
@@ -722,7 +722,7 @@ namespace WelleZo
                                                         // example, a value of "MAINLINE~SR1~10+00~20+00"
                                                         // matches an action with those four parts. The first
                                                         // match wins.
-                                                        if ((action.proptype.ToString() + "~" + action.propAlignName + "~" + action.propstartStation + "~" + action.propendStation).ToUpper() == validatedData[row, foundSheetRangeCol].ToString().ToUpper())
+                                                        if ((action.proptype.ToString() + "~" + action.propAlignName + "~" + action.propstartStation + "~" + action.propendStation).ToUpper() == validatedData[row, foundSheetRangeCol].ToUpper())
                                                         {
                                                             found.propselAction = action;
                                                             found.propexcelImportselAction = action;
@@ -799,7 +799,7 @@ namespace WelleZo
                                 Globals.strResultsList += "Finished Processing... " + cursheet.propFilePath + " Model: " + cursheet.propModelName + "\n";
                                 //Now we need to move the user selected value back into the correct control.
 
-                                Sheet FoundSheet = (Sheet)Globals.SheetList.FirstOrDefault(w => (w.propFilePath + w.propModelName).ToUpper() == (cursheet.propFilePath + cursheet.propModelName).ToUpper());
+                                Sheet FoundSheet = Globals.SheetList.FirstOrDefault(w => (w.propFilePath + w.propModelName).ToUpper() == (cursheet.propFilePath + cursheet.propModelName).ToUpper());
 
                                 foreach (Field curfield in cursheet.propFields)
                                 {
@@ -978,7 +978,7 @@ namespace WelleZo
             catch (Exception ex)
             {
                 Globals.strResultsList += "Failed, something went wrong during import from excel \n";
-                Globals.strResultsList += ex.Message.ToString() + " \n";
+                Globals.strResultsList += ex.Message + " \n";
                 try
                 {
                     if (openedfileviaprogram)

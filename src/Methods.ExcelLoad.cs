@@ -57,7 +57,7 @@ namespace WelleZo
                     StringBuilder sbExcelFilels = new StringBuilder(1024);
                     sbExcelFilels.Append("Select Sheet Manager Excel File");
                     int iErr = PWWrappers.aaApi_SelectDocumentDlg(hWnd,sbExcelFilels, iRef, ref iSelectedFolderID,ref iSelectedFileID);
-                    if (iErr != (int)(IntPtr)PWConstants.IDOK)
+                    if (iErr != PWConstants.IDOK)
                     {
                         break;
                     }
@@ -661,7 +661,7 @@ namespace WelleZo
                                                             //we already have this d
                                                             continue;
                                                         }
-                                                        else if (validatedData[0, col].ToString().ToUpper() == "TITLE PROPERTY")
+                                                        else if (validatedData[0, col].ToUpper() == "TITLE PROPERTY")
                                                         {
                                                             newSheet.propFields.Add(new Field
                                                             {
@@ -673,7 +673,7 @@ namespace WelleZo
                                                             });
                                                             continue;
                                                         }
-                                                        else if (validatedData[0, col].ToString().ToUpper() == "COMMENTS PROPERTY")
+                                                        else if (validatedData[0, col].ToUpper() == "COMMENTS PROPERTY")
                                                         {
                                                             newSheet.propFields.Add(new Field
                                                             {
@@ -685,16 +685,16 @@ namespace WelleZo
                                                             });
                                                             continue;
                                                         }
-                                                        else if (validProps.Exists(d => d.ToUpper() == validatedData[0, col].ToString().ToUpper()))
+                                                        else if (validProps.Exists(d => d.ToUpper() == validatedData[0, col].ToUpper()))
                                                         {
                                                             // This repeats the condition just tested, so it is
                                                             // always true here.
-                                                            if (validProps.Exists(d => d.ToUpper() == validatedData[0, col].ToString().ToUpper()))
+                                                            if (validProps.Exists(d => d.ToUpper() == validatedData[0, col].ToUpper()))
                                                             {
                                                                 // The field takes its name from getallprops rather
                                                                 // than from the heading's spelling, so the name's
                                                                 // letter case is always the property's.
-                                                                string ipcPropName = validProps.FirstOrDefault(d => d.ToUpper() == validatedData[0, col].ToString().ToUpper());
+                                                                string ipcPropName = validProps.FirstOrDefault(d => d.ToUpper() == validatedData[0, col].ToUpper());
 
                                                                 string strPropValue = "";
 
@@ -742,11 +742,11 @@ namespace WelleZo
                                                                 newSheet.propFields.Add(newField);
                                                             }
                                                         }
-                                                        else if (validatedData[0, col].ToUpper().ToUpper() == ("FOUNDSCALES"))
+                                                        else if (validatedData[0, col].ToUpper() == ("FOUNDSCALES"))
                                                         {
                                                             iScaleColumn = col;
                                                         }
-                                                        else if (validatedData[0, col].ToUpper().ToUpper() == ("FOUNDSHEETRANGES"))
+                                                        else if (validatedData[0, col].ToUpper() == ("FOUNDSHEETRANGES"))
                                                         {
                                                             iSheetRangeColumn = col;
                                                         }
@@ -754,18 +754,18 @@ namespace WelleZo
                                                         // This is tested apart from the chain above, so a
                                                         // column can be both a field and the source of the
                                                         // sheet number or title.
-                                                        if (validatedData[0, col].ToString().ToUpper() == Globals.strSheetNumITProp.ToUpper())
+                                                        if (validatedData[0, col].ToUpper() == Globals.strSheetNumITProp.ToUpper())
                                                         {
                                                             newSheet.propSheetNumber = validatedData[row, col];
                                                         }
-                                                        else if (validatedData[0, col].ToString().ToUpper() == Globals.strSheetTitle1ITProp.ToUpper())
+                                                        else if (validatedData[0, col].ToUpper() == Globals.strSheetTitle1ITProp.ToUpper())
                                                         {
                                                             newSheet.propSheetTitle = validatedData[row, col];
                                                         }
                                                         // The agency cell name is read from any kept column
                                                         // with this heading. It only survives the heading
                                                         // check if getallprops returns that name.
-                                                        if (validatedData[0, col].ToString().ToUpper() == "DESIGNAGENCYCELLNAME")
+                                                        if (validatedData[0, col].ToUpper() == "DESIGNAGENCYCELLNAME")
                                                         {
                                                             newSheet.propAgencyCellInfo.cellName = validatedData[row, col];
                                                         }
@@ -921,7 +921,7 @@ namespace WelleZo
                                                     //we already have this d
                                                     continue;
                                                 }
-                                                else if (validatedData[0, col].ToString().ToUpper() == "TITLE PROPERTY")
+                                                else if (validatedData[0, col].ToUpper() == "TITLE PROPERTY")
                                                 {
                                                     newSheet.propFields.Add(new Field
                                                     {
@@ -933,7 +933,7 @@ namespace WelleZo
                                                     });
                                                     continue;
                                                 }
-                                                else if (validatedData[0, col].ToString().ToUpper() == "COMMENTS PROPERTY")
+                                                else if (validatedData[0, col].ToUpper() == "COMMENTS PROPERTY")
                                                 {
                                                     newSheet.propFields.Add(new Field
                                                     {
@@ -945,12 +945,12 @@ namespace WelleZo
                                                     });
                                                     continue;
                                                 }
-                                                else if (validProps.Exists(d => d.ToUpper() == validatedData[0, col].ToString().ToUpper()))
+                                                else if (validProps.Exists(d => d.ToUpper() == validatedData[0, col].ToUpper()))
                                                 {
                                                     
-                                                    if (validProps.Exists(d => d.ToUpper() == validatedData[0, col].ToString().ToUpper()))
+                                                    if (validProps.Exists(d => d.ToUpper() == validatedData[0, col].ToUpper()))
                                                     {
-                                                        string ipcPropName = validProps.FirstOrDefault(d => d.ToUpper() == validatedData[0, col].ToString().ToUpper());
+                                                        string ipcPropName = validProps.FirstOrDefault(d => d.ToUpper() == validatedData[0, col].ToUpper());
                                                         string strPropValue = "";
 
                                                         if (validatedData[row, col].Contains(".") == false && DateTime.TryParse(validatedData[row, col], out _))
@@ -988,24 +988,24 @@ namespace WelleZo
                                                         newSheet.propFields.Add(newField);
                                                     }
                                                 }
-                                                else if (validatedData[0, col].ToUpper().ToUpper() == ("FOUNDSCALES"))
+                                                else if (validatedData[0, col].ToUpper() == ("FOUNDSCALES"))
                                                 {
                                                     iScaleColumn = col;
                                                 }    
-                                                else if (validatedData[0, col].ToUpper().ToUpper() == ("FOUNDSHEETRANGES"))
+                                                else if (validatedData[0, col].ToUpper() == ("FOUNDSHEETRANGES"))
                                                 {
                                                     iSheetRangeColumn = col;
                                                 }
 
-                                                if (validatedData[0, col].ToString().ToUpper() == Globals.strSheetNumITProp.ToUpper())
+                                                if (validatedData[0, col].ToUpper() == Globals.strSheetNumITProp.ToUpper())
                                                 {
                                                     newSheet.propSheetNumber = validatedData[row, col];
                                                 }
-                                                else if (validatedData[0, col].ToString().ToUpper() == Globals.strSheetTitle1ITProp.ToUpper())
+                                                else if (validatedData[0, col].ToUpper() == Globals.strSheetTitle1ITProp.ToUpper())
                                                 {
                                                     newSheet.propSheetTitle = validatedData[row, col];
                                                 }
-                                                if (validatedData[0, col].ToString().ToUpper() == "DESIGNAGENCYCELLNAME")
+                                                if (validatedData[0, col].ToUpper() == "DESIGNAGENCYCELLNAME")
                                                 {
                                                     newSheet.propAgencyCellInfo.cellName = validatedData[row, col];
                                                 }
@@ -1079,7 +1079,7 @@ namespace WelleZo
                                     // row + 1 turns the 0-based data index back into the
                                     // spreadsheet row number that users see.
                                     Globals.strResultsList += "Failed, Unable to load row " + (row + 1).ToString() + " from selected excel file! " + "\n";
-                                    Globals.strResultsList = Globals.strResultsList + exRow.Message.ToString() + " \n";
+                                    Globals.strResultsList = Globals.strResultsList + exRow.Message + " \n";
                                 }
 
                             }
@@ -1230,7 +1230,7 @@ namespace WelleZo
             catch (Exception ex)
             {
                 Globals.strResultsList += "Failed, something went wrong during import from excel " + "\n";
-                Globals.strResultsList = Globals.strResultsList + ex.Message.ToString() + " \n";
+                Globals.strResultsList = Globals.strResultsList + ex.Message + " \n";
                 try
                 {
                     if (isExcelOpen == true)

@@ -545,7 +545,7 @@ namespace WelleZo
         public static bool updateItemTypeLibInFile(DgnFile curFile)
         {
             var varparts = ConfigurationManager.GetVariable("SOLRIMEX_SheetItemTypesInfo").Split('~');
-            ItemTypeLibrary ExportItemTypeLibrary = GetItemTypeLibrary(varparts[1].ToString());
+            ItemTypeLibrary ExportItemTypeLibrary = GetItemTypeLibrary(varparts[1]);
 
             if (ExportItemTypeLibrary != null)
             {

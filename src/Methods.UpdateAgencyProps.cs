@@ -127,7 +127,7 @@ namespace WelleZo
                     // Reads the user's working directory setting into loginPath, which becomes the
                     // checkout destination. The buffer size passed must match the capacity of
                     // 1024.
-                    bool bLogin = PWWrappers.aaApi_GetUserStringSetting(171, loginPath, (int)(1024));
+                    bool bLogin = PWWrappers.aaApi_GetUserStringSetting(171, loginPath, 1024);
                     string localPath = loginPath.ToString();
 
                     StringBuilder sb = new StringBuilder(1024);

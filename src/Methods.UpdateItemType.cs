@@ -38,7 +38,7 @@ namespace WelleZo
             // Yields once so the caller regains control before the synchronous file work starts on
             // this context.
             await Task.Delay(1);
-            MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = "Processing... " + selSheet.propFilePath + ", Model: " + selSheet.propModelName);
+            MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = "Processing... " + selSheet.propFilePath + ", Model: " + selSheet.propModelName);
             Globals.strResultsList += "Processing... " + selSheet.propFilePath + ", Model: " + selSheet.propModelName + " \n";
             DgnDocument dgndoc;
             DgnFileOwner hFile;
@@ -81,7 +81,7 @@ namespace WelleZo
                     // hFile has already been disposed.
                     retDgnFile = CurFile;
                     blnSaveFileAlreadyOpened = true;
-                    MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File already opened");
+                    MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File already opened");
                     Globals.strResultsList += "    File already opened \n";
                 }
                 else
@@ -115,7 +115,7 @@ namespace WelleZo
                     blnSaveFileAlreadyOpened = false;
                     if (loadStatus != StatusInt.Success)
                     {
-                        MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to Open file");
+                        MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to Open file");
                         Globals.strResultsList += "    Failed to Open file \n";
                         try
                         {
@@ -135,7 +135,7 @@ namespace WelleZo
                         }
                         return false;
                     }
-                    MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Opened File");
+                    MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Opened File");
                     Globals.strResultsList += "    Opened File \n";
                 }
             }
@@ -160,7 +160,7 @@ namespace WelleZo
                         // and the check-out attempt decides the outcome.
                         if (ODOTPWWrappers.PWWrappers.aaApi_IsDocumentCheckedOutToMe(selSheet.propFolderID, selSheet.propFileID, ref bool_File_ck_out) == false)
                         {
-                            MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to check if user already has document checked out, assumed it is not checked out");
+                            MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to check if user already has document checked out, assumed it is not checked out");
                             Globals.strResultsList += "    Failed to check if user already has document checked out, assumed it is not checked out \n";
                             bool_File_ck_out = false;
                         }
@@ -187,12 +187,12 @@ namespace WelleZo
                         {
                             if (bool_File_ck_out)
                             {
-                                MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File already checked out to user");
+                                MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File already checked out to user");
                                 Globals.strResultsList += "    File already checked out to user \n";
                             }
                             else
                             {
-                                MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File checked out");
+                                MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File checked out");
                                 Globals.strResultsList += "    File checked out \n";
                             }
 
@@ -224,7 +224,7 @@ namespace WelleZo
                                 }
                                 retDgnFile = CurFile;
                                 blnSaveFileAlreadyOpened = true;
-                                MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File already opened");
+                                MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File already opened");
                                 Globals.strResultsList += "    File already opened \n";
                             }
                             else
@@ -255,7 +255,7 @@ namespace WelleZo
                                 blnSaveFileAlreadyOpened = false;
                                 if (loadStatus != StatusInt.Success)
                                 {
-                                    MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to Open file");
+                                    MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to Open file");
                                     Globals.strResultsList += "    Failed to Open file \n";
                                     try
                                     {
@@ -276,7 +276,7 @@ namespace WelleZo
                                     checkInIfCheckedOutHere(selSheet, bool_File_ck_out);
                                     return false;
                                 }
-                                MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File opened");
+                                MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File opened");
                                 Globals.strResultsList += "    File opened \n";
                             }
                         }
@@ -304,12 +304,12 @@ namespace WelleZo
                             }
                             if (strUserName != "")
                             {
-                                MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to check out, file currently checked out to " + strUserName);
+                                MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to check out, file currently checked out to " + strUserName);
                                 Globals.strResultsList += "    Failed to check out, file currently checked out to " + strUserName + " \n";
                             }
                             else
                             {
-                                MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to check out file");
+                                MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to check out file");
                                 Globals.strResultsList += "    Failed to check out file \n";
                             }
                             return false;
@@ -317,7 +317,7 @@ namespace WelleZo
                     }
                     else
                     {
-                        MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to get PW working Directory");
+                        MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to get PW working Directory");
                         Globals.strResultsList += "    Failed to get PW working Directory\n";
                         return false;
                     }
@@ -327,7 +327,7 @@ namespace WelleZo
                     // The label text here matches the working-directory message, while the results
                     // list records the session failure. Only the results list separates the two
                     // cases.
-                    MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to get PW working Directory");
+                    MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to get PW working Directory");
                     Globals.strResultsList += "    Failed to get session of PW\n";
                     return false;
                 }
@@ -376,7 +376,7 @@ namespace WelleZo
                     {
 
                     }
-                    MainWindow.s_window.Dispatcher.Invoke(() =>((MainWindow)MainWindow.s_window ).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File is readonly!, Failed to update file!");
+                    MainWindow.s_window.Dispatcher.Invoke(() =>MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File is readonly!, Failed to update file!");
                     Globals.strResultsList += "    File is readonly!, Failed to update file! \n";
                     try
                     {
@@ -425,7 +425,7 @@ namespace WelleZo
                         {
 
                         }
-                        MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to load model data");
+                        MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to load model data");
                         Globals.strResultsList += "    Failed to load model data\n";
                         try
                         {
@@ -464,7 +464,7 @@ namespace WelleZo
                             checkInIfCheckedOutHere(selSheet, bool_File_ck_out);
                             ct.ThrowIfCancellationRequested();
                         }
-                        MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Loaded Model");
+                        MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Loaded Model");
                         Globals.strResultsList += "    Loaded Model\n";
                         //update design file properties
                         var ecs = DgnECManager.Manager.GetFileProperties(retDgnFile, ECQueryProcessFlags.SearchAllExtrinsic | ECQueryProcessFlags.SearchAllClasses);
@@ -657,7 +657,7 @@ namespace WelleZo
                                         // type values, are updated right after the write so the
                                         // saved file holds current text.
                                         DependencyManager.ProcessAffected();
-                                        MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... ItemType Values updated in model, saving...");
+                                        MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... ItemType Values updated in model, saving...");
                                         Globals.strResultsList += "    ItemType Values updated in model\n";
                                     }
                                     break;
@@ -695,7 +695,7 @@ namespace WelleZo
                         }
                         catch (Exception)
                         {
-                            MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Unknown error occurred when searching for ItemTypes in model");
+                            MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Unknown error occurred when searching for ItemTypes in model");
                             Globals.strResultsList += "    Failed, Unknown error occurred when searching for ItemTypes in model\n";
                         }
                         try
@@ -708,18 +708,18 @@ namespace WelleZo
                                 if (retDgnFile.ProcessChanges(DgnSaveReason.SaveSettings) != StatusInt.Success)
                                 {
                                     blnWriteChanges = false;
-                                    MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to save file, ItemType Values NOT UPDATED!");
+                                    MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to save file, ItemType Values NOT UPDATED!");
                                     Globals.strResultsList += "    Failed to save file, ItemType Values NOT UPDATED!\n";
                                 }
                                 else
                                 {
-                                    MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Saved file");
+                                    MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Saved file");
                                     Globals.strResultsList += "    Saved file\n";
                                 }
                             }
                             else
                             {
-                                MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to updated Item Type values");
+                                MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to updated Item Type values");
                                 Globals.strResultsList += "    Failed to update Item Type values\n";
                             }
                             // Only a file opened by this method is released. The active session
@@ -773,19 +773,19 @@ namespace WelleZo
                         {
                             if (bool_File_ck_out == true)
                             {
-                                MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File left checked out");
+                                MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File left checked out");
                                 Globals.strResultsList += "    File left checked out since it was already checked out before this process started\n";
                             }
                             else
                             {
                                 if (ODOTPWWrappers.PWWrappers.aaApi_CheckInDocument(selSheet.propFolderID, selSheet.propFileID) == false)
                                 {
-                                    MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to check file back in");
+                                    MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Failed to check file back in");
                                     Globals.strResultsList += "    Failed to check file back in\n";
                                 }
                                 else
                                 {
-                                    MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File Checked in");
+                                    MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... File Checked in");
                                     Globals.strResultsList += "    File Checked in\n";
                                 }
                             }
@@ -915,7 +915,7 @@ namespace WelleZo
                     {
 
                     }
-                    MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).expendResults.Header = " Sheet not valid and was not updated, " + selSheet.propFileName + ", Model: " + selSheet.propModelName);
+                    MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.expendResults.Header = " Sheet not valid and was not updated, " + selSheet.propFileName + ", Model: " + selSheet.propModelName);
                     Globals.strResultsList += "Warning, Sheet not valid and was not updated, " + selSheet.propFileName + ", Model: " + selSheet.propModelName + "\n";
 
                     checkInIfCheckedOutHere(selSheet, bool_File_ck_out);
@@ -952,7 +952,7 @@ namespace WelleZo
                 {
 
                 }
-                MainWindow.s_window.Dispatcher.Invoke(() => ((MainWindow)MainWindow.s_window).lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Unknown error, Failed to open file");
+                MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Unknown error, Failed to open file");
                 Globals.strResultsList += "    Unknown error, Failed to open file \n";
                 checkInIfCheckedOutHere(selSheet, bool_File_ck_out);
                 return false;

@@ -201,11 +201,11 @@ namespace WelleZo
                             // get read as the sheet's title block.
                             if (instance.Element.ElementType == MSElementType.SharedCellDefinition)
                             {
-                                instancesInScope.Add(instance.InstanceId.ToString());
+                                instancesInScope.Add(instance.InstanceId);
                             }
                             else if (instance.ModelRef.ModelRefType == DgnModelRefType.DisplaySetElem)
                             {
-                                instancesInScope.Add(instance.InstanceId.ToString());
+                                instancesInScope.Add(instance.InstanceId);
                             }
                             else
                             {
@@ -227,7 +227,7 @@ namespace WelleZo
                     }
                     foreach (KeyValuePair<string, int> currentvalue in foundModels)
                     {
-                        if (currentvalue.Key.ToString().ToUpper() == curSheet.propModelName.ToUpper())
+                        if (currentvalue.Key.ToUpper() == curSheet.propModelName.ToUpper())
                         {
                             if (currentvalue.Value == 0)
                             {

@@ -141,19 +141,17 @@ namespace WelleZo
             }
             else
             {
-                var sessionPointer = Globals.SessionPointer;
                 // The session pointer kept in Globals is made current before any API call. All
                 // later aaApi calls act on whatever session is current.
-                bool bool_Success = ODOTPWWrappers.PWWrappers.aaApi_SetCurrentSession(Convert.ToUInt32(sessionPointer));
-                if (bool_Success == true)
+                if (ODOTPWWrappers.PWWrappers.aaApi_SetCurrentSession(Convert.ToUInt32(Globals.SessionPointer)))
                 {
                     System.Text.StringBuilder projWorkingDir = new System.Text.StringBuilder(1024);
                     // The working directory comes from a user setting and becomes the destination
                     // for the checked-out copy.
-                    bool blnOk = ODOTPWWrappers.PWWrappers.aaApi_GetUserStringSetting(171, projWorkingDir, 1024);
+                    bool blnGotWorkingDir = ODOTPWWrappers.PWWrappers.aaApi_GetUserStringSetting(171, projWorkingDir, 1024);
                     string strProjWorkingDir = projWorkingDir.ToString();
-                    System.Text.StringBuilder strout = new System.Text.StringBuilder(1024);
-                    if (blnOk)
+                    System.Text.StringBuilder sbLocalPath = new System.Text.StringBuilder(1024);
+                    if (blnGotWorkingDir)
                     {
                         // A false return means the query itself failed, not that the document is
                         // unchecked. In that case the code goes on as if it were not checked out,
@@ -167,8 +165,8 @@ namespace WelleZo
                         // For an unchecked document, the copy is checked out into the working
                         // directory. For one already checked out to this user, only its local file
                         // name is fetched, so the user's existing check-out is kept.
-                        bool blnSaveOp = false;
-                        strout = new System.Text.StringBuilder(1024);
+                        bool blnGotLocalFile = false;
+                        sbLocalPath = new System.Text.StringBuilder(1024);
                         // bool_File_ck_out records the state before this run. It later decides
                         // whether the document is checked back in or left checked out.
                         if (bool_File_ck_out == false)
@@ -177,13 +175,13 @@ namespace WelleZo
                             {
                                 ct.ThrowIfCancellationRequested();
                             }
-                            blnSaveOp = ODOTPWWrappers.PWWrappers.aaApi_CheckOutDocument(selSheet.propFolderID, selSheet.propFileID, strProjWorkingDir, strout, 1024);
+                            blnGotLocalFile = ODOTPWWrappers.PWWrappers.aaApi_CheckOutDocument(selSheet.propFolderID, selSheet.propFileID, strProjWorkingDir, sbLocalPath, 1024);
                         }
                         else
                         {
-                            blnSaveOp = ODOTPWWrappers.PWWrappers.aaApi_GetDocumentFileName(selSheet.propFolderID, selSheet.propFileID, strout, 1024);
+                            blnGotLocalFile = ODOTPWWrappers.PWWrappers.aaApi_GetDocumentFileName(selSheet.propFolderID, selSheet.propFileID, sbLocalPath, 1024);
                         }
-                        if (blnSaveOp == true)
+                        if (blnGotLocalFile == true)
                         {
                             if (bool_File_ck_out)
                             {
@@ -196,7 +194,7 @@ namespace WelleZo
                                 Globals.strResultsList += "    File checked out \n";
                             }
 
-                            dgndoc = Bentley.DgnPlatformNET.DgnDocument.CreateForLocalFile(strout.ToString());
+                            dgndoc = Bentley.DgnPlatformNET.DgnDocument.CreateForLocalFile(sbLocalPath.ToString());
                             hFile = Bentley.DgnPlatformNET.DgnFile.Create(dgndoc, DgnFileOpenMode.ReadWrite);
                             retDgnFile = hFile.DgnFile;
                             //check to see if file is already loaded in session
@@ -467,21 +465,19 @@ namespace WelleZo
                         MainWindow.s_window.Dispatcher.Invoke(() => MainWindow.s_window.lblProgress.Content = selSheet.propFileName + ", Model: " + selSheet.propModelName + "... Loaded Model");
                         Globals.strResultsList += "    Loaded Model\n";
                         //update design file properties
-                        var ecs = DgnECManager.Manager.GetFileProperties(retDgnFile, ECQueryProcessFlags.SearchAllExtrinsic | ECQueryProcessFlags.SearchAllClasses);
+                        var fileProperties = DgnECManager.Manager.GetFileProperties(retDgnFile, ECQueryProcessFlags.SearchAllExtrinsic | ECQueryProcessFlags.SearchAllClasses);
 
-                        IDgnECInstance _instance = null;
-                        foreach (var i in ecs)
+                        foreach (var fileInstance in fileProperties)
                         {
-                            _instance = i;
-                            if ("DgnFileProperties" == _instance.ClassDefinition.Name)
+                            if ("DgnFileProperties" == fileInstance.ClassDefinition.Name)
                             {
-                                Console.WriteLine("Class name: " + _instance.ClassDefinition.Name);
+                                Console.WriteLine("Class name: " + fileInstance.ClassDefinition.Name);
                                 // Index 1 supplies Comments and index 0 supplies Title. The same
                                 // two indexes are copied later to other models of the same file,
                                 // so the order of the first two fields is fixed.
-                                _instance.SetAsString("Comments", fieldlist[1].propFieldValue);
-                                _instance.SetAsString("Title", fieldlist[0].propFieldValue);
-                                _instance.WriteChanges();
+                                fileInstance.SetAsString("Comments", fieldlist[1].propFieldValue);
+                                fileInstance.SetAsString("Title", fieldlist[0].propFieldValue);
+                                fileInstance.WriteChanges();
                                 break;
                             }
                         }
@@ -507,7 +503,7 @@ namespace WelleZo
                             if (schm != null)
                             {
                                 //get category
-                                foreach (var c in schm.GetClasses())
+                                foreach (var ecClass in schm.GetClasses())
                                 {
                                     if (ct.IsCancellationRequested)
                                     {
@@ -527,9 +523,9 @@ namespace WelleZo
                                     // Classes are picked by a case-insensitive match of their
                                     // display label against Globals.strKeyText. More than one
                                     // class may match.
-                                    if (c.DisplayLabel.ToUpper().Contains(Globals.strKeyText.ToUpper()) == true)
+                                    if (ecClass.DisplayLabel.ToUpper().Contains(Globals.strKeyText.ToUpper()) == true)
                                     {
-                                        allCategories.Add(c);
+                                        allCategories.Add(ecClass);
                                     }
                                 }
                             }
@@ -537,20 +533,19 @@ namespace WelleZo
 
                             ECQuery instanceQuery = new ECQuery(classes);
                             instanceQuery.SelectClause.SelectAllProperties = true;
-                            var presentationScopeOption = new FindInstancesScopeOption(DgnECHostType.Element, false);
+                            var elementScopeOption = new FindInstancesScopeOption(DgnECHostType.Element, false);
                             // Public child elements are searched as well, because the item type
                             // may sit on nested elements and not only on top-level ones.
-                            presentationScopeOption.SearchPublicChildren = true;
-                            DgnECInstanceCollection instances = DgnECManager.Manager.FindInstances(FindInstancesScope.CreateScope(retDgnFile, presentationScopeOption), instanceQuery);
-                            List<IDgnECInstance> cats = new List<IDgnECInstance>();
-                            foreach (var i in instances)
+                            elementScopeOption.SearchPublicChildren = true;
+                            DgnECInstanceCollection instances = DgnECManager.Manager.FindInstances(FindInstancesScope.CreateScope(retDgnFile, elementScopeOption), instanceQuery);
+                            foreach (var instance in instances)
                             {
                                 // Only the instance recorded for this sheet is edited. The loop
                                 // stops after it, so other sheets' instances in the same file are
                                 // never changed.
-                                if (i.InstanceId == selSheet.propitemTypeInstanceID)
+                                if (instance.InstanceId == selSheet.propitemTypeInstanceID)
                                 {
-                                    foreach (IECPropertyValue curprop in i)
+                                    foreach (IECPropertyValue curprop in instance)
                                     {
                                         // A stored value of "-1" is skipped and keeps its value.
                                         // Fields are matched to properties by display label, and
@@ -630,15 +625,15 @@ namespace WelleZo
                                                                     // The result is copied onto the sheet's own field so
                                                                     // the UI list shows it. This lookup is
                                                                     // case-insensitive.
-                                                                    Field tempfield1 = selSheet.propFields.Find(z => z.propFieldName.ToUpper() == tempfield.propFieldName.ToUpper());
-                                                                    tempfield1.PlacedCells = "Placed Agency Cells:" + strPlaceOfCells;
+                                                                    Field sheetField = selSheet.propFields.Find(z => z.propFieldName.ToUpper() == tempfield.propFieldName.ToUpper());
+                                                                    sheetField.PlacedCells = "Placed Agency Cells:" + strPlaceOfCells;
 
                                                                 }
                                                                 else
                                                                 {
                                                                     tempfield.PlacedCells = "Placed Agency Cells: None";
-                                                                    Field tempfield1 = selSheet.propFields.Find(z => z.propFieldName.ToUpper() == tempfield.propFieldName.ToUpper());
-                                                                    tempfield1.PlacedCells = "Placed Agency Cells: None";
+                                                                    Field sheetField = selSheet.propFields.Find(z => z.propFieldName.ToUpper() == tempfield.propFieldName.ToUpper());
+                                                                    sheetField.PlacedCells = "Placed Agency Cells: None";
                                                                 }
                                                             }
                                                         }
@@ -650,7 +645,7 @@ namespace WelleZo
                                     // Every property edit above is only in memory until
                                     // WriteChanges. Only a successful write sets blnWriteChanges,
                                     // which allows the save and the in-memory refresh.
-                                    if (i.WriteChanges() == StatusInt.Success)
+                                    if (instance.WriteChanges() == StatusInt.Success)
                                     {
                                         blnWriteChanges = true;
                                         // Dependent elements, such as fields showing these item
@@ -803,54 +798,54 @@ namespace WelleZo
                                     // Actions are matched by display string against this field's
                                     // own found actions, so the assigned object belongs to this
                                     // sheet and not to the edited copy.
-                                    GenericAction firstAction = curfield.propFoundActions.FirstOrDefault(x => x.propDisplayString == tempfield.propexcelImportselAction.propDisplayString);
-                                    if (firstAction != null)
+                                    GenericAction importAction = curfield.propFoundActions.FirstOrDefault(x => x.propDisplayString == tempfield.propexcelImportselAction.propDisplayString);
+                                    if (importAction != null)
                                     {
-                                        curfield.propexcelImportselAction = firstAction;
+                                        curfield.propexcelImportselAction = importAction;
                                         // Scale and sheet range actions are kept on dedicated
                                         // fields of the sheet as well. Their selected action is
                                         // synced to the instance from that field's own list.
-                                        if (firstAction is ScaleInfoAction)
+                                        if (importAction is ScaleInfoAction)
                                         {
-                                            GenericAction firstAction1 = selSheet.propscaleField.propFoundActions.FirstOrDefault(x => x.propDisplayString == tempfield.propexcelImportselAction.propDisplayString);
-                                            if (firstAction1 != null)
+                                            GenericAction fieldAction = selSheet.propscaleField.propFoundActions.FirstOrDefault(x => x.propDisplayString == tempfield.propexcelImportselAction.propDisplayString);
+                                            if (fieldAction != null)
                                             {
-                                                selSheet.propscaleField.propexcelImportselAction = firstAction1;
+                                                selSheet.propscaleField.propexcelImportselAction = fieldAction;
                                             }
                                         }
-                                        else if ((firstAction is SheetRangeAction))
+                                        else if ((importAction is SheetRangeAction))
                                         {
-                                            GenericAction firstAction1 = selSheet.propsheetRangeField.propFoundActions.FirstOrDefault(x => x.propDisplayString == tempfield.propexcelImportselAction.propDisplayString);
-                                            if (firstAction1 != null)
+                                            GenericAction fieldAction = selSheet.propsheetRangeField.propFoundActions.FirstOrDefault(x => x.propDisplayString == tempfield.propexcelImportselAction.propDisplayString);
+                                            if (fieldAction != null)
                                             {
-                                                selSheet.propsheetRangeField.propexcelImportselAction = firstAction1;
+                                                selSheet.propsheetRangeField.propexcelImportselAction = fieldAction;
                                             }
                                         }
                                     }
                                     // The normal selection is applied after the import selection.
                                     // When both match, propexcelImportselAction ends up equal to
                                     // the normal selection.
-                                    GenericAction firstAction2 = curfield.propFoundActions.FirstOrDefault(x => x.propDisplayString == tempfield.propselAction?.propDisplayString);
-                                    if (firstAction2 != null)
+                                    GenericAction selectedAction = curfield.propFoundActions.FirstOrDefault(x => x.propDisplayString == tempfield.propselAction?.propDisplayString);
+                                    if (selectedAction != null)
                                     {
-                                        curfield.propselAction = firstAction2;
-                                        curfield.propexcelImportselAction = firstAction2;
-                                        if (firstAction2 is ScaleInfoAction)
+                                        curfield.propselAction = selectedAction;
+                                        curfield.propexcelImportselAction = selectedAction;
+                                        if (selectedAction is ScaleInfoAction)
                                         {
-                                            GenericAction firstAction1 = selSheet.propscaleField.propFoundActions.FirstOrDefault(x => x.propDisplayString == tempfield.propselAction.propDisplayString);
-                                            if (firstAction1 != null)
+                                            GenericAction fieldAction = selSheet.propscaleField.propFoundActions.FirstOrDefault(x => x.propDisplayString == tempfield.propselAction.propDisplayString);
+                                            if (fieldAction != null)
                                             {
-                                                selSheet.propscaleField.propexcelImportselAction = firstAction1;
-                                                selSheet.propscaleField.propselAction = firstAction1;
+                                                selSheet.propscaleField.propexcelImportselAction = fieldAction;
+                                                selSheet.propscaleField.propselAction = fieldAction;
                                             }
                                         }
-                                        else if ((firstAction2 is SheetRangeAction))
+                                        else if ((selectedAction is SheetRangeAction))
                                         {
-                                            GenericAction firstAction1 = selSheet.propsheetRangeField.propFoundActions.FirstOrDefault(x => x.propDisplayString == tempfield.propselAction.propDisplayString);
-                                            if (firstAction1 != null)
+                                            GenericAction fieldAction = selSheet.propsheetRangeField.propFoundActions.FirstOrDefault(x => x.propDisplayString == tempfield.propselAction.propDisplayString);
+                                            if (fieldAction != null)
                                             {
-                                                selSheet.propsheetRangeField.propexcelImportselAction = firstAction1;
-                                                selSheet.propsheetRangeField.propselAction = firstAction1;
+                                                selSheet.propsheetRangeField.propexcelImportselAction = fieldAction;
+                                                selSheet.propsheetRangeField.propselAction = fieldAction;
                                             }
                                         }
                                     }

@@ -30,7 +30,7 @@ namespace WelleZo
                         // The template built by verification is not needed here, so stored field
                         // values stay as they were; RefreshSheet is the call that copies them
                         // over.
-                        Sheet refreshedSheetTemplate; VerifySheet(currentSheet, false, out refreshedSheetTemplate);
+                        VerifySheet(currentSheet, false, out _);
                     }
                 }
             }
@@ -92,13 +92,13 @@ namespace WelleZo
                 //load dgn file here using create at contructor
                 dgnFileOwner = DgnFile.Create(DgnDocument.CreateForLocalFile(curSheet.propLocalPath), Bentley.DgnPlatformNET.DgnFileOpenMode.ReadOnly);
                 loadedFile = dgnFileOwner.DgnFile;
-                Bentley.DgnPlatformNET.StatusInt loadmodelelements;
-                loadedFile.LoadDgnFile(out loadmodelelements);
+                Bentley.DgnPlatformNET.StatusInt loadStatus;
+                loadedFile.LoadDgnFile(out loadStatus);
 
                 bool found = false;
                 // A file that fails to load leaves found false. The method then returns false
                 // after disposing the owner, without running the catch block.
-                if (loadmodelelements != Bentley.DgnPlatformNET.StatusInt.Success || loadedFile.IsLoaded == false)
+                if (loadStatus != Bentley.DgnPlatformNET.StatusInt.Success || loadedFile.IsLoaded == false)
                 {
                     Globals.strResultsList = Globals.strResultsList + "Failed to load File " + curSheet.propFilePath + " Model: " + curSheet.propModelName + ", File not verified \n";
                     MainWindow.s_window.expendResults.Header = "Failed to load File " + curSheet.propFilePath + " Model: " + curSheet.propModelName + ", File not verified";
@@ -106,30 +106,27 @@ namespace WelleZo
                 }
                 else
                 {
-                    var token = DgnECManager.Manager.GetFileProperties(loadedFile, ECQueryProcessFlags.DontIncludeDisplayLabel |
+                    var fileProperties = DgnECManager.Manager.GetFileProperties(loadedFile, ECQueryProcessFlags.DontIncludeDisplayLabel |
                                                                                     ECQueryProcessFlags.DontIncludeTypeName |
                                                                                     ECQueryProcessFlags.DontResolveEnumerators);
 
                     
-                    IDgnECInstance gg = null;
-                    foreach (IDgnECInstance instance in token)
+                    foreach (IDgnECInstance instance in fileProperties)
                     {
-                        gg = instance;
                         // Only the DgnFileProperties instance holds the file Title and Comments.
                         // When it is missing, both stay empty strings in the two leading fields.
-                        if (gg.ClassDefinition.Name == "DgnFileProperties")
+                        if (instance.ClassDefinition.Name == "DgnFileProperties")
                         {
-                            Console.WriteLine("Class name: " + gg.ClassDefinition.Name);
-                            curComment = gg.GetAsString("Comments");
-                            curTitle = gg.GetAsString("Title");
+                            Console.WriteLine("Class name: " + instance.ClassDefinition.Name);
+                            curComment = instance.GetAsString("Comments");
+                            curTitle = instance.GetAsString("Title");
                             break;
                         }
                     }
                     //get the models in file named the same as the sheet model.
                     Dictionary<string, int> foundModels = new Dictionary<string, int>();
 
-                    var mi = loadedFile.GetModelIndexCollection();
-                    System.Collections.Generic.IEnumerator<ModelIndex> modelEnumerator = mi.GetEnumerator();
+                    System.Collections.Generic.IEnumerator<ModelIndex> modelEnumerator = loadedFile.GetModelIndexCollection().GetEnumerator();
                     while (modelEnumerator.MoveNext())
                     {
                         // Model names are compared case-insensitively through ToUpper, so "Sheet1"
@@ -138,7 +135,7 @@ namespace WelleZo
                         {
                             Bentley.DgnPlatformNET.StatusInt status;
                             //load the root model that is named the same as the sheet model.
-                            Bentley.DgnPlatformNET.DgnModel rootmodel = loadedFile.LoadRootModelById(out status, modelEnumerator.Current.Id, true, false, true);
+                            loadedFile.LoadRootModelById(out status, modelEnumerator.Current.Id, true, false, true);
                             if (status == Bentley.DgnPlatformNET.StatusInt.Success)
                             {
                                 // Seeding the model with a count of 0 lets the warning loop report
@@ -155,43 +152,43 @@ namespace WelleZo
                     // the item type schema is found wherever it is stored in the file.
                     DgnEC.FindInstancesScope scope = DgnEC.FindInstancesScope.CreateScope(loadedFile, new FindInstancesScopeOption(unchecked((DgnECHostType)(-1)), false));
                     Bentley.ECObjects.Schema.IECSchema itemTypeSchema = DgnECManager.Manager.LocateSchemaInScope(scope, "DgnCustomItemTypes_" + Globals.strItemTypeLib, 1, 0, SchemaMatchType.LatestCompatible);
-                    List<Bentley.ECObjects.Schema.IECClass> FoundRefTables = new List<Bentley.ECObjects.Schema.IECClass>();
+                    List<Bentley.ECObjects.Schema.IECClass> itemTypeClasses = new List<Bentley.ECObjects.Schema.IECClass>();
                     Bentley.ECObjects.Schema.IECClass[] classes;
                     // With no schema, or no class whose label contains the key text, the query
                     // runs over an empty class array and finds no instances, so the sheet ends up
                     // unverified.
                     if (itemTypeSchema == null)
                     {
-                        classes = FoundRefTables.ToArray();
+                        classes = itemTypeClasses.ToArray();
                     }
                     else
                     {
 
-                        foreach (var key in itemTypeSchema.GetClasses())
+                        foreach (var itemTypeClass in itemTypeSchema.GetClasses())
                         {
                             // Classes are picked by a case-insensitive substring match on the
                             // display label, so any label containing the key text counts, not only
                             // an exact name.
-                            if (key.DisplayLabel.ToUpper().Contains(Globals.strKeyText.ToUpper()))
+                            if (itemTypeClass.DisplayLabel.ToUpper().Contains(Globals.strKeyText.ToUpper()))
                             {
-                                FoundRefTables.Add(key);
+                                itemTypeClasses.Add(itemTypeClass);
                             }
                         }
-                        classes = FoundRefTables.ToArray();
+                        classes = itemTypeClasses.ToArray();
                     }
 
 
                     ECQuery query = new ECQuery(classes);
                     query.SelectClause.SelectAllProperties = true;
-                    FindInstancesScopeOption ddd = new FindInstancesScopeOption(DgnECHostType.File, false)
+                    FindInstancesScopeOption searchOption = new FindInstancesScopeOption(DgnECHostType.File, false)
                     {
                         SearchPublicChildren = true
                     };
 
-                    var token2 = DgnECManager.Manager.FindInstances(DgnEC.FindInstancesScope.CreateScope(loadedFile, ddd), query);
-                    List<string> instancesInScope = new List<string>();
+                    var itemTypeInstances = DgnECManager.Manager.FindInstances(DgnEC.FindInstancesScope.CreateScope(loadedFile, searchOption), query);
+                    List<string> excludedInstanceIds = new List<string>();
                     //verify only one item type instance of our specified type exists in the selected sheet model.
-                    foreach (IDgnECInstance instance in token2)
+                    foreach (IDgnECInstance instance in itemTypeInstances)
                     {
                         if (instance.Model.ModelName.ToUpper() == curSheet.propModelName.ToUpper())
                         {
@@ -201,11 +198,11 @@ namespace WelleZo
                             // get read as the sheet's title block.
                             if (instance.Element.ElementType == MSElementType.SharedCellDefinition)
                             {
-                                instancesInScope.Add(instance.InstanceId);
+                                excludedInstanceIds.Add(instance.InstanceId);
                             }
                             else if (instance.ModelRef.ModelRefType == DgnModelRefType.DisplaySetElem)
                             {
-                                instancesInScope.Add(instance.InstanceId);
+                                excludedInstanceIds.Add(instance.InstanceId);
                             }
                             else
                             {
@@ -225,34 +222,34 @@ namespace WelleZo
                             }
                         }
                     }
-                    foreach (KeyValuePair<string, int> currentvalue in foundModels)
+                    foreach (KeyValuePair<string, int> modelCount in foundModels)
                     {
-                        if (currentvalue.Key.ToUpper() == curSheet.propModelName.ToUpper())
+                        if (modelCount.Key.ToUpper() == curSheet.propModelName.ToUpper())
                         {
-                            if (currentvalue.Value == 0)
+                            if (modelCount.Value == 0)
                             {
-                                Globals.strResultsList = Globals.strResultsList + "Warning, No " + Globals.strKeyText.ToUpper() + " ItemType found in " + curSheet.propFilePath + ", Model: " + currentvalue.Key + ", SHEET NOT VERIFIED! \n";
-                                MainWindow.s_window.expendResults.Header = "Warning, No " + Globals.strKeyText.ToUpper() + " ItemType found in " + curSheet.propFilePath + ", Model: " + currentvalue.Key + ", SHEET NOT VERIFIED!";
+                                Globals.strResultsList = Globals.strResultsList + "Warning, No " + Globals.strKeyText.ToUpper() + " ItemType found in " + curSheet.propFilePath + ", Model: " + modelCount.Key + ", SHEET NOT VERIFIED! \n";
+                                MainWindow.s_window.expendResults.Header = "Warning, No " + Globals.strKeyText.ToUpper() + " ItemType found in " + curSheet.propFilePath + ", Model: " + modelCount.Key + ", SHEET NOT VERIFIED!";
 
                             }
-                            else if (currentvalue.Value > 1)
+                            else if (modelCount.Value > 1)
                             {
-                                Globals.strResultsList = Globals.strResultsList + "Warning, More then one instance of " + Globals.strKeyText.ToUpper() + " item found in " + curSheet.propFilePath + ", Model: " + currentvalue.Key + ", SHEET NOT VERIFIED! \n";
-                                MainWindow.s_window.expendResults.Header = "Warning, More then one instance of " + Globals.strKeyText.ToUpper() + " item found in " + curSheet.propFilePath + ", Model: " + currentvalue.Key + ", SHEET NOT VERIFIED!";
+                                Globals.strResultsList = Globals.strResultsList + "Warning, More then one instance of " + Globals.strKeyText.ToUpper() + " item found in " + curSheet.propFilePath + ", Model: " + modelCount.Key + ", SHEET NOT VERIFIED! \n";
+                                MainWindow.s_window.expendResults.Header = "Warning, More then one instance of " + Globals.strKeyText.ToUpper() + " item found in " + curSheet.propFilePath + ", Model: " + modelCount.Key + ", SHEET NOT VERIFIED!";
                             }
                         }
                     }
                     found = false;
-                    foreach (IDgnECInstance instance in token2)
+                    foreach (IDgnECInstance instance in itemTypeInstances)
                     {
                         if (instance.Model.ModelName.ToUpper() == curSheet.propModelName.ToUpper())
                         {
-                            string temp = instance.InstanceId;
+                            string instanceId = instance.InstanceId;
                             // An instance is used only if it is not a shared cell definition or
                             // display-set copy, and its model holds exactly one item type
                             // instance. With zero or several the sheet is reported and left
                             // unverified, and found stays false.
-                            if (instancesInScope.Exists(delegate (string e) { return e == temp; }) == false && foundModels[instance.Model.ModelName] == 1)
+                            if (excludedInstanceIds.Exists(delegate (string e) { return e == instanceId; }) == false && foundModels[instance.Model.ModelName] == 1)
                             {
                                 ObservableCollection<GenericAction> foundScales;
                                 if (Globals.calcSheetRangesScalesRefresh == true)
@@ -274,11 +271,10 @@ namespace WelleZo
                                     // included so station ranges can be read from referenced
                                     // content. Any failure in range gathering leaves an empty list
                                     // instead of failing verification.
-                                    Bentley.DgnPlatformNET.DgnModel lm = loadedFile.LoadRootModelById(out loadmodelelements, instance.Model.GetModelId(), true, true, true);
-                                    var da = instance.File;
+                                    Bentley.DgnPlatformNET.DgnModel sheetModel = loadedFile.LoadRootModelById(out loadStatus, instance.Model.GetModelId(), true, true, true);
                                     try
                                     {
-                                        foundRanges = getSheetRanges2(lm, loadedFile);
+                                        foundRanges = getSheetRanges(sheetModel, loadedFile);
                                     }
                                     catch (Exception)
                                     {
@@ -305,7 +301,7 @@ namespace WelleZo
 
                                 curSheet.propModelID = instance.Model.GetModelId();
                                 curSheet.propEleID = curEleID;
-                                curSheet.propitemTypeInstanceID = temp;
+                                curSheet.propitemTypeInstanceID = instanceId;
 
                                 List<Field> fieldsinsheet = new List<Field>()
                                 {
@@ -337,7 +333,7 @@ namespace WelleZo
                                 sheetTemplate.propSheetName = "";
                                 sheetTemplate.propModelID = instance.Model.GetModelId();
                                 sheetTemplate.propEleID = curEleID;
-                                sheetTemplate.propitemTypeInstanceID = temp;
+                                sheetTemplate.propitemTypeInstanceID = instanceId;
                                 sheetTemplate.propShowinWindow = true;
                                 sheetTemplate.propLocalPath = curSheet.propLocalPath;
 
@@ -387,14 +383,14 @@ namespace WelleZo
                                                 // (propexcelImportselAction) is kept when the same
                                                 // display string is found again. A field without one
                                                 // goes on to the value match below.
-                                                Field current = curSheet.propFields.FirstOrDefault(x => x.propFieldName.ToUpper() == Globals.strScale2ITProp.ToUpper());
-                                                if (current != null)
+                                                Field storedScaleField = curSheet.propFields.FirstOrDefault(x => x.propFieldName.ToUpper() == Globals.strScale2ITProp.ToUpper());
+                                                if (storedScaleField != null)
                                                 {
-                                                    foreach (var ac in foundScales)
+                                                    foreach (var scaleAction in foundScales)
                                                     {
-                                                        if (ac.propDisplayString == current.propexcelImportselAction?.propDisplayString)
+                                                        if (scaleAction.propDisplayString == storedScaleField.propexcelImportselAction?.propDisplayString)
                                                         {
-                                                            tempField.propselAction = ac;
+                                                            tempField.propselAction = scaleAction;
                                                             foundmatch = true;
                                                             break;
                                                         }
@@ -403,14 +399,14 @@ namespace WelleZo
 
                                                 if (foundmatch == false)
                                                 {
-                                                    foreach (var ac in foundScales)
+                                                    foreach (var scaleAction in foundScales)
                                                     {
                                                         // The fallback matches the stored field value
                                                         // against half of each found scale. For example, a
                                                         // found scale of 40 matches a stored "20".
-                                                        if (tempField.propFieldValue == ((ac as ScaleInfoAction).propdblScale / 2.0).ToString())
+                                                        if (tempField.propFieldValue == ((scaleAction as ScaleInfoAction).propdblScale / 2.0).ToString())
                                                         {
-                                                            tempField.propselAction = ac;
+                                                            tempField.propselAction = scaleAction;
                                                             foundmatch = true;
                                                             break;
                                                         }
@@ -538,14 +534,14 @@ namespace WelleZo
                                     }
                                 }
 
-                                Field alignmentnametemp1 = fieldsinsheet.FirstOrDefault(x => x.propFieldName.ToUpper() == Globals.strSheetRangeAlignmentITProp.ToUpper());
-                                Field rangecheck = fieldsinsheet.FirstOrDefault(x => x.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper());
+                                Field alignmentField = fieldsinsheet.FirstOrDefault(x => x.propFieldName.ToUpper() == Globals.strSheetRangeAlignmentITProp.ToUpper());
+                                Field rangeField = fieldsinsheet.FirstOrDefault(x => x.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper());
 
                                 // A stored range is matched only when the sheet has both the
                                 // alignment and range fields and ranges were found. The match
                                 // needs type, alignment, start and end all equal, otherwise the
                                 // first found range is taken.
-                                if (alignmentnametemp1 != null && rangecheck != null && rangecheck.propFoundActions.Count > 0)
+                                if (alignmentField != null && rangeField != null && rangeField.propFoundActions.Count > 0)
                                 {
                                     bool foundfullmatch = false;
                                     Field curSreadsheetRange = curSheet.propFields.FirstOrDefault(x => x.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper()); ;
@@ -553,7 +549,7 @@ namespace WelleZo
                                     // straight to the text match below.
                                     if (curSreadsheetRange != null && curSreadsheetRange.propexcelImportselAction is SheetRangeAction)
                                     {
-                                        foreach (GenericAction action in rangecheck.propFoundActions)
+                                        foreach (GenericAction action in rangeField.propFoundActions)
                                         {
                                             SheetRangeAction curaction = (SheetRangeAction)action;
                                             if ((curSreadsheetRange.propexcelImportselAction as SheetRangeAction).proptype == curaction.proptype)
@@ -564,7 +560,7 @@ namespace WelleZo
                                                     {
                                                         if ((curSreadsheetRange.propexcelImportselAction as SheetRangeAction).propendStation == curaction.propendStation)
                                                         {
-                                                            rangecheck.propselAction = action;
+                                                            rangeField.propselAction = action;
                                                             foundfullmatch = true;
                                                             break;
                                                         }
@@ -580,18 +576,18 @@ namespace WelleZo
                                     if (foundfullmatch == false)
                                     {
                                         //set station
-                                        foreach (GenericAction action in rangecheck.propFoundActions)
+                                        foreach (GenericAction action in rangeField.propFoundActions)
                                         {
                                             SheetRangeAction curaction = (SheetRangeAction)action;
                                             // The field text is rebuilt in the form written by
                                             // range updates, "STA. start TO STA.end" and "type -
                                             // alignment", so a sheet already written from a range
                                             // selects that same range again.
-                                            string tempTitle = "STA. " + curaction.propstartStation + " TO STA." + curaction.propendStation;
-                                            string tempTitle2 = curaction.proptype.ToString() + " - " + curaction.propAlignName;
-                                            if (rangecheck.propFieldValue.ToUpper() == tempTitle.ToUpper() && alignmentnametemp1.propFieldValue.ToUpper() == tempTitle2.ToUpper())
+                                            string rangeText = "STA. " + curaction.propstartStation + " TO STA." + curaction.propendStation;
+                                            string alignmentText = curaction.proptype.ToString() + " - " + curaction.propAlignName;
+                                            if (rangeField.propFieldValue.ToUpper() == rangeText.ToUpper() && alignmentField.propFieldValue.ToUpper() == alignmentText.ToUpper())
                                             {
-                                                rangecheck.propselAction = action;
+                                                rangeField.propselAction = action;
                                                 foundfullmatch = true;
                                                 break;
                                             }
@@ -599,17 +595,17 @@ namespace WelleZo
 
                                         if (foundfullmatch == false)
                                         {
-                                            rangecheck.propselAction = rangecheck.propFoundActions[0];
+                                            rangeField.propselAction = rangeField.propFoundActions[0];
                                         }
                                     }
 
-                                    if (rangecheck.propFoundActions.Count == 1)
+                                    if (rangeField.propFoundActions.Count == 1)
                                     {
-                                        rangecheck.propactionCBoxColor = rangecheck.defaultCBoxBrush;
+                                        rangeField.propactionCBoxColor = rangeField.defaultCBoxBrush;
                                     }
                                     else
                                     {
-                                        rangecheck.propactionCBoxColor = System.Windows.Media.Brushes.DarkOrange;
+                                        rangeField.propactionCBoxColor = System.Windows.Media.Brushes.DarkOrange;
                                     }
                                 }
                                 sheetTemplate.propFields = fieldsinsheet;
@@ -782,27 +778,26 @@ namespace WelleZo
             ObservableCollection<GenericAction> foundItems = new ObservableCollection<GenericAction>();
             // The model's annotation scale always comes first, so the list is never empty;
             // attachment scales are added after it.
-            double annosf = curModel.GetModelInfo().AnnotationScaleFactor;
+            double annotationScale = curModel.GetModelInfo().AnnotationScaleFactor;
 
 
             foundItems.Add(
                 new ScaleInfoAction()
                 {
-                    propdblScale = annosf,
-                    propDisplayString = "1:" + annosf.ToString()
+                    propdblScale = annotationScale,
+                    propDisplayString = "1:" + annotationScale.ToString()
                 }
                 );
 
-            DgnAttachmentLoadOptions mom = new DgnAttachmentLoadOptions(false, false, false);
-            curModel.ReadAndLoadDgnAttachments(mom);
+            curModel.ReadAndLoadDgnAttachments(new DgnAttachmentLoadOptions(false, false, false));
             curModel.GetDgnAttachments();
 
-            foreach (DgnAttachment val in curModel.GetDgnAttachments())
+            foreach (DgnAttachment attachment in curModel.GetDgnAttachments())
             {
                 // An attachment's scale is shown as the rounded reciprocal of its display scale.
                 // For example, a display scale of 0.025 gives 40, shown as "1:40". Duplicates are
                 // skipped.
-                double refscale = System.Math.Round(1 / val.DisplayScale);
+                double refscale = System.Math.Round(1 / attachment.DisplayScale);
                 if (foundItems.FirstOrDefault(x => (x as ScaleInfoAction).propdblScale == refscale) == null)
                 {
                     foundItems.Add(
@@ -817,7 +812,7 @@ namespace WelleZo
 
             return foundItems;
         }
-        public static ObservableCollection<GenericAction> getSheetRanges2(DgnModel sheetModel, DgnFile file)
+        public static ObservableCollection<GenericAction> getSheetRanges(DgnModel sheetModel, DgnFile file)
         {
             ObservableCollection<GenericAction> foundRanges = new ObservableCollection<GenericAction>();
 
@@ -880,18 +875,18 @@ namespace WelleZo
         }
         public static string getITCommonName(Element alignmentElement)
         {
-            Bentley.DgnPlatformNET.CustomItemHost ident2 = new Bentley.DgnPlatformNET.CustomItemHost(alignmentElement, false);
-            var toUpkeepedShareItemI = ident2.GetCustomItem(Globals.strAlignmentNameITLib, Globals.strAlignmentNameITName);
-            if (toUpkeepedShareItemI != null)
+            Bentley.DgnPlatformNET.CustomItemHost itemHost = new Bentley.DgnPlatformNET.CustomItemHost(alignmentElement, false);
+            var alignmentNameItem = itemHost.GetCustomItem(Globals.strAlignmentNameITLib, Globals.strAlignmentNameITName);
+            if (alignmentNameItem != null)
             {
-                var sectionNameItem2 = toUpkeepedShareItemI.GetPropertyValue(Globals.strAlignmentNameITProp);
-                if (sectionNameItem2 != null)
+                var commonNameValue = alignmentNameItem.GetPropertyValue(Globals.strAlignmentNameITProp);
+                if (commonNameValue != null)
                 {
                     // A missing item, a missing property or an empty value all return null.
                     // Otherwise the value comes back trimmed.
-                    if (sectionNameItem2.StringValue.Length > 0)
+                    if (commonNameValue.StringValue.Length > 0)
                     {
-                        return sectionNameItem2.StringValue.Trim();
+                        return commonNameValue.StringValue.Trim();
                     }
                     return null;
                 }

@@ -37,7 +37,7 @@ namespace WelleZo.Tests
 
         private SheetRangeAction[] ranges()
         {
-            return Methods.getSheetRanges2(sheetModel, file).Cast<SheetRangeAction>().ToArray();
+            return Methods.getSheetRanges(sheetModel, file).Cast<SheetRangeAction>().ToArray();
         }
 
         [Fact]

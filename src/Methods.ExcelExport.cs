@@ -50,8 +50,8 @@ namespace WelleZo
 
                 // These start at 1 so the hidden option sheets get at least one value column even
                 // when no sheet has any options.
-                int itemscaletrackercounter = 1;
-                int itemsheetrangetrackercounter = 1;
+                int maxScaleOptions = 1;
+                int maxSheetRangeOptions = 1;
                 // This counts only exported sheets. Hidden sheets leave trailing rows of
                 // strResults null, and Excel writes them as blank cells.
                 int rowCounter = 0;
@@ -70,7 +70,7 @@ namespace WelleZo
                     rowCounter++;
                     strResults[rowCounter, 0] = cursheet.propFilePath;
                     strResults[rowCounter, 1] = cursheet.propModelName;
-                    List<Field> tmpProperties = cursheet.propFields;
+                    List<Field> sheetFields = cursheet.propFields;
 
                     // Starts at 2 because columns 0 and 1 are filled from the file path and model
                     // name, not from field values.
@@ -80,22 +80,21 @@ namespace WelleZo
                         // so the date format can be applied after the write.
                         if (allProps[i].ToUpper() == "REVIEW DATE") { intRevDateCol = i; }
 
-                        if (tmpProperties.Exists(q => q.propFieldName == allProps[i]))
+                        if (sheetFields.Exists(q => q.propFieldName == allProps[i]))
                         {
 
-                            Field tmpuglifield = tmpProperties.Find(q => q.propFieldName == allProps[i]);
-                            string strFieldValue = tmpuglifield.propFieldValue;
-                            strResults[rowCounter, i] = strFieldValue;
-                            if (tmpuglifield.propFieldName.ToUpper() == "DesignAgencyCellName".ToUpper())
+                            Field curField = sheetFields.Find(q => q.propFieldName == allProps[i]);
+                            strResults[rowCounter, i] = curField.propFieldValue;
+                            if (curField.propFieldName.ToUpper() == "DesignAgencyCellName".ToUpper())
                             {
                                 // The agency cell name's placed cells go to the first extra
                                 // column, not to the property's own column.
-                                string strplacedcells = tmpProperties.Find(q => q.propFieldName.ToUpper() == "DesignAgencyCellName".ToUpper()).PlacedCells;
+                                string strplacedcells = sheetFields.Find(q => q.propFieldName.ToUpper() == "DesignAgencyCellName".ToUpper()).PlacedCells;
                                 strResults[rowCounter, allProps.Count] = strplacedcells;
                             }
-                            if (tmpuglifield.propFieldName.ToUpper() == Globals.strScale2ITProp.ToUpper())
+                            if (curField.propFieldName.ToUpper() == Globals.strScale2ITProp.ToUpper())
                             {
-                                List<GenericAction> foundactions = tmpProperties.Find(q => q.propFieldName.ToUpper() == Globals.strScale2ITProp.ToUpper()).propFoundActions.ToList();
+                                List<GenericAction> foundactions = sheetFields.Find(q => q.propFieldName.ToUpper() == Globals.strScale2ITProp.ToUpper()).propFoundActions.ToList();
                                 string strDisplayString = "";
                                 // When there are no found actions, the scale stays unset and is
                                 // later shown as a blank cell.
@@ -103,7 +102,7 @@ namespace WelleZo
                                 {
                                     // Tracks the largest option count so the hidden "ss" sheet is
                                     // wide enough for the longest list.
-                                    if (foundactions.Count > itemscaletrackercounter) { itemscaletrackercounter = foundactions.Count; }
+                                    if (foundactions.Count > maxScaleOptions) { maxScaleOptions = foundactions.Count; }
                                     foreach (var curaction in foundactions)
                                     {
                                         strDisplayString= strDisplayString + curaction.propDisplayString + "|";
@@ -112,19 +111,19 @@ namespace WelleZo
                                     strScales[rowCounter, 0] = strDisplayString;
                                     // The selected action fills the visible scale column. The full
                                     // list goes only to strScales.
-                                    strResults[rowCounter, allProps.Count+1] = tmpuglifield.propselAction.propDisplayString;
+                                    strResults[rowCounter, allProps.Count+1] = curField.propselAction.propDisplayString;
                                 }
 
                             }
-                            if (tmpuglifield.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper())
+                            if (curField.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper())
                             {
                                 // Found actions for this property are cast to SheetRangeAction.
                                 // Any other type throws here and the export returns false.
-                                List<SheetRangeAction> foundSheetRanges = tmpProperties.Find(q => q.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper()).propFoundActions.ToList().Cast<SheetRangeAction>().ToList();
+                                List<SheetRangeAction> foundSheetRanges = sheetFields.Find(q => q.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper()).propFoundActions.ToList().Cast<SheetRangeAction>().ToList();
                                 string strDisplayString = "";
                                 if (foundSheetRanges.Count > 0)
                                 {
-                                    if (foundSheetRanges.Count > itemsheetrangetrackercounter) { itemsheetrangetrackercounter = foundSheetRanges.Count; }
+                                    if (foundSheetRanges.Count > maxSheetRangeOptions) { maxSheetRangeOptions = foundSheetRanges.Count; }
                                     foreach (var cursr in foundSheetRanges)
                                     {
                                         if (cursr.propisValid)
@@ -141,8 +140,8 @@ namespace WelleZo
                                     }
                                     strDisplayString = strDisplayString.TrimEnd('|');
                                     strSheetRanges[rowCounter, 0] = strDisplayString;
-                                    SheetRangeAction curaction = (SheetRangeAction)tmpuglifield.propselAction;
-                                    strResults[rowCounter, allProps.Count + 2] = curaction.proptype.ToString() + "~" + curaction.propAlignName + "~" + curaction.propstartStation + "~" + curaction.propendStation;
+                                    SheetRangeAction selRange = (SheetRangeAction)curField.propselAction;
+                                    strResults[rowCounter, allProps.Count + 2] = selRange.proptype.ToString() + "~" + selRange.propAlignName + "~" + selRange.propstartStation + "~" + selRange.propendStation;
                                 }
                             }
                         }
@@ -217,7 +216,7 @@ namespace WelleZo
 
                     // Column 0 holds the key File|Model, which is matched by A&"|"&B in the
                     // formula. Columns 1 and beyond hold one option each.
-                    string[,] strScaleSheet = new string[Globals.SheetList.Count + 1, itemscaletrackercounter + 1];
+                    string[,] strScaleSheet = new string[Globals.SheetList.Count + 1, maxScaleOptions + 1];
                     strScaleSheet[0, 0] = "File|Model";
 
                     for (int r = 1; r < strResults.GetLength(0); r++)
@@ -261,7 +260,7 @@ namespace WelleZo
 
                     newSheet.Name = "rs";
                     newSheet.Visible = 0;
-                    string[,] strSheetRangeSheet = new string[Globals.SheetList.Count + 1, itemsheetrangetrackercounter + 1];
+                    string[,] strSheetRangeSheet = new string[Globals.SheetList.Count + 1, maxSheetRangeOptions + 1];
                     strSheetRangeSheet[0, 0] = "File|Model";
 
                     for (int r = 1; r < strResults.GetLength(0); r++)

@@ -61,7 +61,6 @@ namespace WelleZo
                         StringBuilder ExcelExt = new StringBuilder(1024);
                         ExcelExt.Append(".xls");
 
-                        int IFD, IDD;
                         int nFileTypeCode;
                         int nOpenFolderID = -1;
                         int nOpenDocumentID = -1;
@@ -81,13 +80,10 @@ namespace WelleZo
                             break;
                         }
 
-                        IFD = nOpenFolderID;
-                        IDD = nOpenDocumentID;
-
-                        StringBuilder dfn = new StringBuilder(1024);
-                        PWWrappers.aaApi_GetDocumentNamePath2(IFD, IDD, false, '\\', dfn, 1024);
-                        string strall = dfn.ToString();
-                        if (strall == null)
+                        StringBuilder sbDocPath = new StringBuilder(1024);
+                        PWWrappers.aaApi_GetDocumentNamePath2(nOpenFolderID, nOpenDocumentID, false, '\\', sbDocPath, 1024);
+                        string strDocPath = sbDocPath.ToString();
+                        if (strDocPath == null)
                         {
                             return false;
                         }
@@ -95,9 +91,9 @@ namespace WelleZo
                         {
                             // Contains ".XLS" also accepts .xlsx and .xlsm. The document is copied
                             // out and the local copy's path is used.
-                            if (strall.ToUpper().Contains(".XLS"))
+                            if (strDocPath.ToUpper().Contains(".XLS"))
                             {
-                                strexcelfilepath = getlocalpathviaCopyout(IFD, IDD);
+                                strexcelfilepath = getlocalpathviaCopyout(nOpenFolderID, nOpenDocumentID);
                                 bolopenLocal = false;
                                 break;
                             }
@@ -151,8 +147,8 @@ namespace WelleZo
                 }
                 else
                 {
-                    int secondpos = strexcelfilepath.LastIndexOf("\\");
-                    excelfilename = strexcelfilepath.Substring(secondpos + 1, strexcelfilepath.Length - secondpos - 1);
+                    int lastSlashPos = strexcelfilepath.LastIndexOf("\\");
+                    excelfilename = strexcelfilepath.Substring(lastSlashPos + 1, strexcelfilepath.Length - lastSlashPos - 1);
                 }
 
 

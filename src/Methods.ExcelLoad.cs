@@ -44,7 +44,7 @@ namespace WelleZo
                     StringBuilder sbExt = new StringBuilder(1024);
                     sbExt.Append(".xls");
 
-                    int iRef = PWWrappers.aaApi_GetFExtensionApplication(sbExt);
+                    int iFileTypeCode = PWWrappers.aaApi_GetFExtensionApplication(sbExt);
 
                     // A -1 folder ID means no preselected folder. When the project folder ID is
                     // known, the picker opens there instead.
@@ -54,9 +54,9 @@ namespace WelleZo
                        iSelectedFolderID = Globals.PIDFolderID;
                     }
 
-                    StringBuilder sbExcelFilels = new StringBuilder(1024);
-                    sbExcelFilels.Append("Select Sheet Manager Excel File");
-                    int iErr = PWWrappers.aaApi_SelectDocumentDlg(hWnd,sbExcelFilels, iRef, ref iSelectedFolderID,ref iSelectedFileID);
+                    StringBuilder sbDialogTitle = new StringBuilder(1024);
+                    sbDialogTitle.Append("Select Sheet Manager Excel File");
+                    int iErr = PWWrappers.aaApi_SelectDocumentDlg(hWnd,sbDialogTitle, iFileTypeCode, ref iSelectedFolderID,ref iSelectedFileID);
                     if (iErr != PWConstants.IDOK)
                     {
                         break;
@@ -94,12 +94,12 @@ namespace WelleZo
                 //user wants to use Local file with Import from Excel
                 MainWindow.s_window.Dispatcher.Invoke(new Action(() => 
                 {
-                    OpenFileDialog saveFileDialog1 = new OpenFileDialog();
-                    saveFileDialog1.Filter = "Excel Files|*.xls*";
+                    OpenFileDialog openFileDialog = new OpenFileDialog();
+                    openFileDialog.Filter = "Excel Files|*.xls*";
 
-                    if (saveFileDialog1.ShowDialog() == true)
+                    if (openFileDialog.ShowDialog() == true)
                     {
-                        localfile = saveFileDialog1.FileName;
+                        localfile = openFileDialog.FileName;
                     }
 
                 }));
@@ -140,8 +140,8 @@ namespace WelleZo
                 }
                 else
                 {
-                    int i2 = localfile.LastIndexOf("\\");
-                    fileOnlyName = localfile.Substring(i2+1,localfile.Length-i2-1);
+                    int lastSlashPos = localfile.LastIndexOf("\\");
+                    fileOnlyName = localfile.Substring(lastSlashPos+1,localfile.Length-lastSlashPos-1);
                 }
 
                 // A workbook the user already has open is reused rather than opened twice.
@@ -189,12 +189,12 @@ namespace WelleZo
                 List<string> lstWksheets = new List<string>();
                 if (iCount > 1)
                 {
-                    foreach (dynamic ss in excelWkb.Worksheets)
+                    foreach (dynamic worksheet in excelWkb.Worksheets)
                     {
                         // Worksheets named "SS" or "RS", in any letter case, are never offered for
                         // import.
-                        if (!(ss.Name.ToUpper() == "SS" || ss.Name.ToUpper() == "RS"))
-                            lstWksheets.Add(ss.Name);
+                        if (!(worksheet.Name.ToUpper() == "SS" || worksheet.Name.ToUpper() == "RS"))
+                            lstWksheets.Add(worksheet.Name);
                     }
 
                     // With exactly one candidate left, it is picked without asking. With none
@@ -537,7 +537,6 @@ namespace WelleZo
                             PWWrappers.aaApi_SetCurrentSession(Convert.ToUInt32(Globals.SessionPointer));
                         }
 
-                        List<Sheet> AllImpSheets = new List<Sheet>();
 
                         // Row 0 holds the headings, so data starts at 1. validatedData row r is
                         // spreadsheet row r+1, which is the number used in the row failure
@@ -563,13 +562,13 @@ namespace WelleZo
                                         string ifiledir = Path.GetDirectoryName(validatedData[row, fileprop]);
                                         string ifilename = Path.GetFileName(validatedData[row, fileprop]);
 
-                                        int iFileRef = PWWrappers.aaApi_GetProjectIdByNamePath(ifiledir);
-                                        if (iFileRef > 0)
+                                        int iFolderID = PWWrappers.aaApi_GetProjectIdByNamePath(ifiledir);
+                                        if (iFolderID > 0)
                                         {
                                             // The row is accepted only when exactly one document
                                             // matches the name in that folder. No match and
                                             // several matches both count as "doesn't exist".
-                                            if (PWWrappers.aaApi_SelectDocumentsByNameProp(iFileRef, ifilename, null, null, null) == 1)
+                                            if (PWWrappers.aaApi_SelectDocumentsByNameProp(iFolderID, ifilename, null, null, null) == 1)
                                             {
                                                 // Index 0 is the first and only document from the
                                                 // selection just made.
@@ -580,7 +579,7 @@ namespace WelleZo
                                                 int iFileID = PWWrappers.aaApi_GetDocumentNumericProperty(1, 0);
 
                                                 StringBuilder sbPIDFolderPath = new StringBuilder(1024);
-                                                PWWrappers.aaApi_GetDocumentNamePath2(iFileRef, iFileID, false, '\\', sbPIDFolderPath, 1024);
+                                                PWWrappers.aaApi_GetDocumentNamePath2(iFolderID, iFileID, false, '\\', sbPIDFolderPath, 1024);
                                                 string strPIDFolderPath = sbPIDFolderPath.ToString();
 
 
@@ -617,7 +616,7 @@ namespace WelleZo
                                                         propFileName = sFileName,
                                                         propFilePath = validatedData[row, fileprop],
                                                         propFolder = sPIDFolderName,
-                                                        propFolderID = iFileRef,
+                                                        propFolderID = iFolderID,
                                                         propLocked = false,
                                                         propModelName = validatedData[row, modelprop],
                                                         propSheetName = "",
@@ -776,27 +775,25 @@ namespace WelleZo
                                                     // property column exists, the text is ignored.
                                                     if (iScaleColumn > -1)
                                                     {
-                                                        Field Img = System.Linq.Enumerable.FirstOrDefault(newSheet.propFields, x => x.propFieldName.ToUpper() == Globals.strScale2ITProp.ToUpper());
-                                                        if (Img != null)
+                                                        Field scaleField = System.Linq.Enumerable.FirstOrDefault(newSheet.propFields, x => x.propFieldName.ToUpper() == Globals.strScale2ITProp.ToUpper());
+                                                        if (scaleField != null)
                                                         {
                                                             ScaleInfoAction scaleInfoActionCell = new ScaleInfoAction();
 
-                                                            string strScaleRow = validatedData[row, iScaleColumn];
-
-                                                            scaleInfoActionCell.propDisplayString = strScaleRow;
-                                                            Img.propexcelImportselAction = scaleInfoActionCell;
+                                                            scaleInfoActionCell.propDisplayString = validatedData[row, iScaleColumn];
+                                                            scaleField.propexcelImportselAction = scaleInfoActionCell;
                                                         }
                                                     }
 
                                                     if (iSheetRangeColumn > -1)
                                                     {
-                                                        Field Img = System.Linq.Enumerable.FirstOrDefault(newSheet.propFields, x => x.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper());
+                                                        Field sheetRangeField = System.Linq.Enumerable.FirstOrDefault(newSheet.propFields, x => x.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper());
                                                         // propsheetRangeField is set again here. It becomes
                                                         // null if the sheet has no sheet-range property
                                                         // column, even though a FoundSheetRanges column
                                                         // exists.
-                                                        newSheet.propsheetRangeField = Img;
-                                                        if (Img != null)
+                                                        newSheet.propsheetRangeField = sheetRangeField;
+                                                        if (sheetRangeField != null)
                                                         {
                                                             SheetRangeAction sheetRangeAction = new SheetRangeAction();
                                                             //Type~alignname~startSta~endSta
@@ -818,7 +815,7 @@ namespace WelleZo
                                                                     sheetRangeAction.propAlignName = strSheetRangeString[1];
                                                                     sheetRangeAction.propstartStation = strSheetRangeString[2];
                                                                     sheetRangeAction.propendStation = strSheetRangeString[3];
-                                                                    Img.propexcelImportselAction = sheetRangeAction;
+                                                                    sheetRangeField.propexcelImportselAction = sheetRangeAction;
                                                                 }
                                                             }
                                                         }
@@ -1013,27 +1010,25 @@ namespace WelleZo
 
                                             if(iScaleColumn >-1)
                                             {
-                                                Field Img = System.Linq.Enumerable.FirstOrDefault(newSheet.propFields, x => x.propFieldName.ToUpper() == Globals.strScale2ITProp.ToUpper());
+                                                Field scaleField = System.Linq.Enumerable.FirstOrDefault(newSheet.propFields, x => x.propFieldName.ToUpper() == Globals.strScale2ITProp.ToUpper());
                                                 // Unlike the document-management branch, this also
                                                 // resets propscaleField to the found field, or to
                                                 // null if there is none.
-                                                newSheet.propscaleField = Img;
-                                                if (Img != null)
+                                                newSheet.propscaleField = scaleField;
+                                                if (scaleField != null)
                                                 {
                                                     ScaleInfoAction scaleInfoActionCell = new ScaleInfoAction();
 
-                                                    string strScaleRow = validatedData[row, iScaleColumn];
-
-                                                    scaleInfoActionCell.propDisplayString = strScaleRow;
-                                                    Img.propexcelImportselAction = scaleInfoActionCell;                                              
+                                                    scaleInfoActionCell.propDisplayString = validatedData[row, iScaleColumn];
+                                                    scaleField.propexcelImportselAction = scaleInfoActionCell;                                              
                                                 }
                                             }
 
                                             if (iSheetRangeColumn > -1)
                                             {
-                                                Field Img = System.Linq.Enumerable.FirstOrDefault(newSheet.propFields, x => x.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper());
-                                                newSheet.propsheetRangeField = Img;
-                                                if (Img != null)
+                                                Field sheetRangeField = System.Linq.Enumerable.FirstOrDefault(newSheet.propFields, x => x.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper());
+                                                newSheet.propsheetRangeField = sheetRangeField;
+                                                if (sheetRangeField != null)
                                                 {
                                                     SheetRangeAction sheetRangeAction = new SheetRangeAction();
 
@@ -1047,7 +1042,7 @@ namespace WelleZo
                                                             sheetRangeAction.propAlignName = strSheetRangeString[1];
                                                             sheetRangeAction.propstartStation = strSheetRangeString[2];
                                                             sheetRangeAction.propendStation = strSheetRangeString[3];
-                                                            Img.propexcelImportselAction = sheetRangeAction;
+                                                            sheetRangeField.propexcelImportselAction = sheetRangeAction;
                                                         }                                                    
                                                     }
                                                 }

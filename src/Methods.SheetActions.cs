@@ -30,9 +30,8 @@ namespace WelleZo
         /// </summary>
         public static void refreshFieldListDisplay(Sheet curSheet) //this method rebuilds coppied fields while also rebuilding and setting selected actions using the coppied actions.
         {
-            Sheet sheetToDisplay = curSheet;
             List<Field> tempfielist = new List<Field>();
-            foreach (Field curfield in sheetToDisplay.propFields)
+            foreach (Field curfield in curSheet.propFields)
             {
                 // Each property is copied one by one; a property added to Field later is dropped
                 // from the displayed copy unless it is also copied here.
@@ -280,7 +279,7 @@ namespace WelleZo
             {
                 double dblScale = 1.0;
 
-                ScaleInfoAction ScaleStringInfo = null;
+                ScaleInfoAction sheetScaleAction = null;
                 // The scale must be looked up in this sheet's own actions, because the passed
                 // action may come from another sheet or from the copied display list. The display
                 // string is the key that links them.
@@ -294,19 +293,19 @@ namespace WelleZo
                     {
                         if (curAction.propDisplayString == newScale.propDisplayString)
                         {
-                            ScaleStringInfo = curAction;
+                            sheetScaleAction = curAction;
                             break;
                         }
                     }
 
                     // Nothing is written unless the display string exists on this sheet. A scale
                     // that only other sheets offer is logged as "no Scale Selected".
-                    if (ScaleStringInfo != null)
+                    if (sheetScaleAction != null)
                     {
-                        dblScale = ScaleStringInfo.propdblScale;
+                        dblScale = sheetScaleAction.propdblScale;
                         if (updateSheet)
                         {
-                            tarField.propselAction = ScaleStringInfo;
+                            tarField.propselAction = sheetScaleAction;
                             // The Excel import selection is kept the same as the applied one, so a
                             // later import starts from the scale now in use.
                             tarField.propexcelImportselAction = tarField.propselAction;
@@ -425,23 +424,23 @@ namespace WelleZo
                         curSheet.propFields.FirstOrDefault(x => x.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper());
                     if (tarField != null)
                     {
-                        SheetRangeAction RangeStringInfo = null;
+                        SheetRangeAction sheetRangeAction = null;
                         // This casts every found action to SheetRangeAction; a mixed action list
                         // throws here.
                         foreach (SheetRangeAction curAction in tarField.propFoundActions)
                         {
                             if (curAction.propDisplayString == newSheetRange.propDisplayString)
                             {
-                                RangeStringInfo = curAction;
+                                sheetRangeAction = curAction;
                                 break;
                             }
                         }
 
-                        if (RangeStringInfo != null)
+                        if (sheetRangeAction != null)
                         {
                             if (updateSheet)
                             {
-                                tarField.propselAction = RangeStringInfo;
+                                tarField.propselAction = sheetRangeAction;
                                 tarField.propexcelImportselAction = tarField.propselAction;
                                 // The field shows the sub-title, not the display string; the
                                 // display string only serves as the lookup key.
@@ -455,11 +454,11 @@ namespace WelleZo
                                         x.propFieldName.ToUpper() == Globals.strSheetRangeITProp.ToUpper());
                                 if (TempField != null)
                                 {
-                                    TempField.propFieldValue = RangeStringInfo.propSubTitle1;
+                                    TempField.propFieldValue = sheetRangeAction.propSubTitle1;
                                 }
                             }
 
-                            Globals.strResultsList += " " + Globals.strSheetRangeITProp + " Item Type value set to " + RangeStringInfo.propSubTitle1 +
+                            Globals.strResultsList += " " + Globals.strSheetRangeITProp + " Item Type value set to " + sheetRangeAction.propSubTitle1 +
                                                       " for " + curSheet.propFilePath + " Model: " + curSheet.propModelName +
                                                       "\n";
 
@@ -473,7 +472,7 @@ namespace WelleZo
                                     if (updateSheet)
                                     {
                                         // This reads from tarField.propselAction, which equals
-                                        // RangeStringInfo only when updateSheet is true, since
+                                        // sheetRangeAction only when updateSheet is true, since
                                         // that is the only place it is set. That is the only case
                                         // where this line runs.
                                         tarfieldAlignTitle.propFieldValue = ((SheetRangeAction) tarField.propselAction).propTitle;
@@ -486,12 +485,12 @@ namespace WelleZo
                                                 x.propFieldName.ToUpper() == Globals.strSheetRangeAlignmentITProp.ToUpper());
                                         if (TempField != null)
                                         {
-                                            TempField.propFieldValue = RangeStringInfo.propTitle;
+                                            TempField.propFieldValue = sheetRangeAction.propTitle;
                                         }
                                     }
 
                                     Globals.strResultsList += " " + Globals.strSheetRangeAlignmentITProp + " Item Type value set to " +
-                                                              RangeStringInfo.propTitle + " for " + curSheet.propFilePath + " Model: " +
+                                                              sheetRangeAction.propTitle + " for " + curSheet.propFilePath + " Model: " +
                                                               curSheet.propModelName + "\n";
                                 }
                                 else
@@ -677,8 +676,8 @@ namespace WelleZo
             List<AgencyCellDefaults> CellDefaultsList = new List<AgencyCellDefaults>();
             CellLibraryOptions options = CellLibraryOptions.Include3d | CellLibraryOptions.Include2d |
                                          CellLibraryOptions.IncludeShared | CellLibraryOptions.IncludeAllLibraries;
-            CellLibraryCollection list = new CellLibraryCollection(options);
-            foreach (CellLibraryInfo info in list)
+            CellLibraryCollection cellLibraries = new CellLibraryCollection(options);
+            foreach (CellLibraryInfo info in cellLibraries)
             {
                 // The prefix match is case-sensitive, so a cell whose name starts with a lowercase
                 // "border_" is not read.

@@ -52,7 +52,7 @@ namespace WelleZo
             bool Changes = false;
             // True means SheetFile is the session's active file. In that case it must never be
             // released here, and the temporary owner has already been disposed.
-            bool IsOpened = false;
+            bool isActiveFile = false;
             // True means the user had the document checked out before this ran. The document is
             // then left checked out at the end instead of being checked in.
             bool DocAlreadyCheckedOutByMe = false;
@@ -74,7 +74,7 @@ namespace WelleZo
                     try { SheetFile.Release(); } catch { }
                     try { tmpDgnFileOwner.Dispose(); } catch { }
                     SheetFile = curFile;
-                    IsOpened = true;
+                    isActiveFile = true;
 
                     MainWindow.s_window.Dispatcher.Invoke(() =>
                     {
@@ -94,7 +94,7 @@ namespace WelleZo
                     }
                     StatusInt status;
                     SheetFile.LoadDgnFile(out status);
-                    IsOpened = false;
+                    isActiveFile = false;
                     if (status != StatusInt.Success)
                     {
                         MainWindow.s_window.Dispatcher.Invoke(() =>
@@ -122,17 +122,17 @@ namespace WelleZo
                 //Get Session of PW
                 if (PWWrappers.aaApi_SetCurrentSession(Convert.ToUInt32(Globals.SessionPointer)))
                 {
-                    StringBuilder loginPath = new StringBuilder(1024);
+                    StringBuilder sbWorkingDir = new StringBuilder(1024);
 
-                    // Reads the user's working directory setting into loginPath, which becomes the
+                    // Reads the user's working directory setting into sbWorkingDir, which becomes the
                     // checkout destination. The buffer size passed must match the capacity of
                     // 1024.
-                    bool bLogin = PWWrappers.aaApi_GetUserStringSetting(171, loginPath, 1024);
-                    string localPath = loginPath.ToString();
+                    bool bGotWorkingDir = PWWrappers.aaApi_GetUserStringSetting(171, sbWorkingDir, 1024);
+                    string strWorkingDir = sbWorkingDir.ToString();
 
-                    StringBuilder sb = new StringBuilder(1024);
+                    StringBuilder sbLocalPath = new StringBuilder(1024);
 
-                    if (bLogin)
+                    if (bGotWorkingDir)
                     {
                         //Check if the file is already checked out to the user by another process
                         if (!PWWrappers.aaApi_IsDocumentCheckedOutToMe(selSheet.propFolderID, selSheet.propFileID, ref DocAlreadyCheckedOutByMe))
@@ -148,7 +148,7 @@ namespace WelleZo
 
                         //Check out file
                         bool bCheckOut = false;
-                        sb = new StringBuilder(1024);
+                        sbLocalPath = new StringBuilder(1024);
                         if (!DocAlreadyCheckedOutByMe)
                         {
                             //For running on background thread
@@ -157,15 +157,15 @@ namespace WelleZo
                                 ct.ThrowIfCancellationRequested();
                             }
 
-                            bCheckOut = PWWrappers.aaApi_CheckOutDocument(selSheet.propFolderID, selSheet.propFileID, localPath, sb, 1024);
+                            bCheckOut = PWWrappers.aaApi_CheckOutDocument(selSheet.propFolderID, selSheet.propFileID, strWorkingDir, sbLocalPath, 1024);
                         }
                         else
                         {
                             // When the document is already checked out to this user, only its
                             // local file name is fetched, so a second checkout is not requested.
-                            bCheckOut = PWWrappers.aaApi_GetDocumentFileName(selSheet.propFolderID, selSheet.propFileID, sb, 1024);
+                            bCheckOut = PWWrappers.aaApi_GetDocumentFileName(selSheet.propFolderID, selSheet.propFileID, sbLocalPath, 1024);
                         }
-                        // On either branch, sb now holds the local path of the copy that will be
+                        // On either branch, sbLocalPath now holds the local path of the copy that will be
                         // opened.
                         if (bCheckOut)
                         {
@@ -187,7 +187,7 @@ namespace WelleZo
                             }
 
                             //Open local file
-                            tmpDgnFileOwner = DgnFile.Create(DgnDocument.CreateForLocalFile(sb.ToString()), DgnFileOpenMode.ReadWrite);
+                            tmpDgnFileOwner = DgnFile.Create(DgnDocument.CreateForLocalFile(sbLocalPath.ToString()), DgnFileOpenMode.ReadWrite);
                             SheetFile = tmpDgnFileOwner.DgnFile;
 
                             StatusInt status;
@@ -200,7 +200,7 @@ namespace WelleZo
                                 try { SheetFile.Release(); } catch { }
                                 try { tmpDgnFileOwner.Dispose(); } catch { }
                                 SheetFile = curFile;
-                                IsOpened = true;
+                                isActiveFile = true;
 
                                 MainWindow.s_window.Dispatcher.Invoke(() =>
                                 {
@@ -218,7 +218,7 @@ namespace WelleZo
                                     ct.ThrowIfCancellationRequested();
                                 }
                                 SheetFile.LoadDgnFile(out status);
-                                IsOpened = false;
+                                isActiveFile = false;
                                 if (status != StatusInt.Success)
                                 {
                                     MainWindow.s_window.Dispatcher.Invoke(() =>
@@ -304,14 +304,14 @@ namespace WelleZo
             }
 
             // The shared path for both sources. From here on, every early exit releases SheetFile
-            // only when IsOpened is false.
+            // only when isActiveFile is false.
             if (SheetFile.IsLoaded && SheetFile.IsOpen)
             {
                 if (ct.IsCancellationRequested)
                 {
                     try
                     {
-                        if (!IsOpened)
+                        if (!isActiveFile)
                         {
                             SheetFile.Release();
                         }
@@ -329,7 +329,7 @@ namespace WelleZo
                     //Release the DGNFile
                     try
                     {
-                        if (!IsOpened)
+                        if (!isActiveFile)
                         {
                             SheetFile.Release();
                         }
@@ -347,16 +347,16 @@ namespace WelleZo
                 }
 
                 //Load the Model
-                StatusInt status2;
+                StatusInt modelStatus;
                 // Loads the sheet's model by its stored model ID. The item type search below runs
                 // against this loaded file.
-                SheetFile.LoadRootModelById(out status2, selSheet.propModelID, true, false, true);
-                if (status2 != StatusInt.Success)
+                SheetFile.LoadRootModelById(out modelStatus, selSheet.propModelID, true, false, true);
+                if (modelStatus != StatusInt.Success)
                 {
                     //Release the DGNFile
                     try
                     {
-                        if (!IsOpened)
+                        if (!isActiveFile)
                         {
                             SheetFile.Release();
                         }
@@ -377,7 +377,7 @@ namespace WelleZo
                 {
                     try
                     {
-                        if (!IsOpened)
+                        if (!isActiveFile)
                         {
                             SheetFile.Release();
                         }
@@ -434,7 +434,7 @@ namespace WelleZo
                                 //Release the DGNFile
                                 try
                                 {
-                                    if (!IsOpened)
+                                    if (!isActiveFile)
                                     {
                                         SheetFile.Release();
                                     }
@@ -566,7 +566,7 @@ namespace WelleZo
                         Globals.strResultsList = Globals.strResultsList + "    Failed to update AgencyBox Item Type values\n";
                     }
                     //Release the DGNFile
-                    if (!IsOpened)
+                    if (!isActiveFile)
                     {
                         try { SheetFile.Release(); } catch { }
                         try { tmpDgnFileOwner.Dispose(); } catch { }
@@ -577,7 +577,7 @@ namespace WelleZo
                 catch (Exception ex)
                 {
                     //Release the DGNFile
-                    if (!IsOpened)
+                    if (!isActiveFile)
                     {
                         try { SheetFile.Release(); } catch { }
                         try { tmpDgnFileOwner.Dispose(); } catch { }
@@ -621,8 +621,7 @@ namespace WelleZo
                 // the list shown to the user matching the file.
                 if (Changes)
                 {
-                    var strCurFields = selSheet.propFields;
-                    foreach (Field curField in strCurFields)
+                    foreach (Field curField in selSheet.propFields)
                     {
                         // Field names are matched case-insensitively with the same six names used
                         // for the item type properties.
@@ -665,7 +664,7 @@ namespace WelleZo
                 {
                     // This path is reached when the file is not loaded or not open after the
                     // earlier steps.
-                    if (!IsOpened)
+                    if (!isActiveFile)
                     {
                         try { SheetFile.Release(); } catch { }
                         try { tmpDgnFileOwner.Dispose(); } catch { }

@@ -189,7 +189,6 @@ namespace Bentley.DgnPlatformNET.DgnEC
         DgnModel Model { get; }
         Element Element { get; }
         DgnModelRef ModelRef { get; }
-        DgnFile File { get; }
         IECPropertyValue GetPropertyValue(string accessString);
         void SetAsString(string accessString, string value);
         string GetAsString(string accessString);
@@ -234,7 +233,7 @@ namespace Bentley.DgnPlatformNET.DgnEC
 
         public Element Element { get; }
         public DgnModel Model => Element?.DgnModel;
-        public DgnFile File => Model?.GetDgnFile() ?? file;
+        private DgnFile File => Model?.GetDgnFile() ?? file;
         public DgnModelRef ModelRef { get; }
         public string InstanceId => Element == null ? filePropertiesClass.Name : ((long)Element.ElementId).ToString("X") + ":" + itemType.Name;
 
